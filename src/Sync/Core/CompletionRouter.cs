@@ -36,7 +36,7 @@ public static class CompletionRouter
                 };
             // Only History with PremiumRequired switches route; all other unbegun pairs begin an
             // attempt.
-            default: // Unbegun
+            default: // NotAttempted
                 if (route == CompletionRoute.History && outcome == CompletionOutcome.PremiumRequired)
                     return CompletionNext.SwitchToHistory; // nothing was sent yet
                 return CompletionNext.BeginAttempt;
@@ -59,7 +59,7 @@ public static class CompletionRouter
                 CompletionOutcome.FoundInFeed => CompletionState.Processed,
                 _ => state
             };
-        // Unbegun stays Unbegun here; only BeginAttempt moves it forward.
+        // NotAttempted stays NotAttempted here; only BeginAttempt moves it forward.
         if (state != CompletionState.Attempted)
             return state;
         return outcome switch // Attempted
@@ -80,5 +80,5 @@ public static class CompletionRouter
     /// request whose body differs (422 idempotency_mismatch). Terminal and
     /// in-flight states are unchanged, so calling it defensively is safe.</summary>
     public static CompletionState BeginAttempt(CompletionState state) =>
-        state == CompletionState.Unbegun ? CompletionState.Attempted : state;
+        state == CompletionState.NotAttempted ? CompletionState.Attempted : state;
 }

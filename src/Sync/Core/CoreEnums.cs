@@ -91,6 +91,7 @@ namespace IxviTix.Sync.Core
         UpdateUserData,
         Import,
         Other,
+        Unknown,
     }
 
     /// <summary>

@@ -147,4 +147,8 @@ public static partial class FieldReconciler
         // A change in neither direction (e.g. the ordering quirk): decide again next cycle.
         return new FieldDecision<T>(FieldAction.None, default!, default!, false, baseline);
     }
+
+    /// <summary>Null or the type's default: only a substantive MP value is written at first sight.</summary>
+    public static bool IsUnset<T>(T value) => value is null || EqualityComparer<T>.Default.Equals(value, default!);
 }
+

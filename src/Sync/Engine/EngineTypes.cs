@@ -21,6 +21,13 @@ namespace IxviTix.Sync.Engine
         Wait,
     }
 
+    /// <summary>How a feed follow ended; NotBefore is when a Wait may try again.</summary>
+    public sealed class FeedRun
+    {
+        public FeedRunKind Kind { get; set; }
+        public DateTimeOffset NotBefore { get; set; }
+    }
+
     /// <summary>
     /// What the sync engine needs from the media server, so it does not depend on any server SDK.
     /// </summary>

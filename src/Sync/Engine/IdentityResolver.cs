@@ -111,7 +111,7 @@ namespace IxviTix.Sync.Engine
                     null, null, ct).ConfigureAwait(false);
                 _pacer.Observe(RequestClass.Request, answer);
 
-                if (answer.Kind == ApiOutcome.Answer)
+                if (answer.Kind == AnswerKind.Ok)
                 {
                     var title = CatalogTitleAnswer.Read(answer.Body);
                     // A title of a different type is not cached. This keeps a show reference from
@@ -163,7 +163,7 @@ namespace IxviTix.Sync.Engine
                 body, null, ct).ConfigureAwait(false);
             _pacer.Observe(RequestClass.Request, sent);
 
-            var answer = sent.Kind == ApiOutcome.Answer
+            var answer = sent.Kind == AnswerKind.Ok
                 ? CatalogRequestAnswer.Read(sent.Body) : null;
             if (answer is null)
             {
@@ -327,7 +327,7 @@ namespace IxviTix.Sync.Engine
                     var answer = await _sender.SendAsync(
                         hold, link, HttpMethod.Get, query, null, null, ct).ConfigureAwait(false);
                     _pacer.Observe(RequestClass.Request, answer);
-                    var page = answer.Kind == ApiOutcome.Answer
+                    var page = answer.Kind == AnswerKind.Ok
                         ? CatalogEpisodePage.Read(answer.Body) : null;
                     // The walk restarts on a 409 "structure_changed", or when a page's epoch
                     // differs from the one recorded for the pages already saved, because those

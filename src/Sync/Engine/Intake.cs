@@ -377,7 +377,7 @@ public sealed class Intake
             }
             else
             {
-                ObservedFields.Put(tx, e.UserId, e.ItemId, field, value, own ? PlayedProvenance.OwnLifecycle
+                ObservedFields.Put(tx, e.UserId, e.ItemId, field, value, own ? PlayedProvenance.NonExportable
                     : PlayedProvenance.Observed, e.At);
                 if (!own && field == "played" && value == "1")
                 {
@@ -415,7 +415,7 @@ public sealed class Intake
             Actions.Supersede(tx, scope.Value, "unplayed", e.ItemId, e.At);
         }
 
-        var prov = ProvenanceRules.Classify(known: false, e.Reason, own, blocked);
+        var prov = ProvenanceRules.Classify(atLink: false, e.Reason, own, blocked);
         // Own saves and unlinked users never produce an action. The observation is still written,
         // stamped NonExportable when no action results.
         var act = !own && scope is not null && ProvenanceRules.Exportable(prov) ? eligible(previous, value) : null;
@@ -451,7 +451,7 @@ public sealed class Intake
         }
 
         Actions.Record(tx, s, kind, e.ItemId, e.At, Json(payload), prov, e.At, null, kind == "played",
-            observationId: observationId);
+            obsTick: observationId);
     }
 
     // Native item creation: the item is recorded, discovered for a linked account, and observed by

@@ -194,15 +194,15 @@ namespace IxviTix.Sync.Engine
                         ct).ConfigureAwait(false);
 
                     var result = poller.OnAnswer(answer);
-                    // DevicePoller decides the wait before the next request; Waiting loops back to
+                    // DevicePoller decides the wait before the next request; Pending loops back to
                     // that delay.
-                    if (result == DevicePollResult.Waiting) continue;
+                    if (result == DevicePollResult.Pending) continue;
                     if (result == DevicePollResult.Ended)
                     {
                         this.In(tx => LinkAttempts.Fail(tx, id, answer.ErrorCode ?? "ended", this._now()));
                         return;
                     }
-                    // Any result other than Waiting or Ended is taken to mean the poller now holds
+                    // Any result other than Pending or Ended is taken to mean the poller now holds
                     // tokens.
                     await this.CompleteAsync(serverUser, id, poller.Tokens!, ct).ConfigureAwait(false);
                     return;
@@ -308,7 +308,7 @@ namespace IxviTix.Sync.Engine
             // answer stops at once.
             for (var i = 0; i <= LostAnswerRetries; i++)
             {
-                var me = (await this._transport.SendAsync(HttpMethod.Get, "v1/me", accessToken, null, ct: ct)
+                var me = (await this._transport.SendAsync(HttpMethod.Get, "v1/me", accessToken, null, null, ct: ct)
                     .ConfigureAwait(false));
                 if (me.Kind == AnswerKind.Ok)
                 {

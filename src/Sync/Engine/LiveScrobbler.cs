@@ -98,7 +98,7 @@ namespace IxviTix.Sync.Engine
                 // the queue.
                 if (!TraktRules.SyncAllowed(_host.TraktState(_scope.ServerUser))) continue;
                 if (_pacer.NotBefore(RequestClass.Scrobble) > _now()) continue;
-                var target = e.Item.Kind == MediaHandle.KindTitle
+                var target = e.Item.Kind == ServerItemKind.Movie
                     ? await _resolver.TitleAsync(hold, link.Value, "movie", e.Item.Ids, ct).ConfigureAwait(false)
                     : await _resolver.EpisodeAsync(hold, link.Value, e.Item.SeriesIds,
                         new ServerEpisode(e.ItemId, e.Item.Ids, e.Item.Season, e.Item.Number, null), ct).ConfigureAwait(false);
@@ -162,7 +162,7 @@ namespace IxviTix.Sync.Engine
             // connection for this account is forwarded.
             if (connection == null || connection.Account != _scope.Account
                 || connection.Generation != play.Generation
-                || play.Route != PlayRoute.Single || play.Multi || play.State != PlayState.Untargeted) return (null, true);
+                || play.Route != CompletionRoute.Scrobble || play.Multi || play.State != CompletionState.NotAttempted) return (null, true);
             return (new LinkBinding(_scope.Account, play.Generation), false);
         }
 
@@ -172,7 +172,7 @@ namespace IxviTix.Sync.Engine
         {
             var body = new Dictionary<string, object>
             {
-                ["action"] = e.Kind == PlaybackEventKind.Start ? "start" : e.Kind == PlaybackEventKind.Paused ? "pause" : e.Kind == PlaybackEventKind.Resumed ? "resume" : "progress",
+                ["action"] = e.Kind == PlaybackEventKind.Started ? "start" : e.Kind == PlaybackEventKind.Paused ? "pause" : e.Kind == PlaybackEventKind.Resumed ? "resume" : "progress",
                 ["occurredAt"] = e.At.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                 ["playerId"] = _playerId,
                 ["sessionId"] = e.PlaySessionId,

@@ -393,12 +393,12 @@ namespace IxviTix.Sync.Engine
                     return b.Known ? b : Snapshots.GetOrPut(tx, _scope, baselineKey, a.Kind,
                         new FieldBaseline<bool>(mp, Previous(p) == "1"));
                 });
-                var d = WithProvenance(FieldReconciler.Decide(baseline, mp, sv, switches.MpToServer, @default: true),
+                var d = WithProvenance(FieldReconciler.Decide(baseline, mp, sv, switches.MpToServer, serverToMp: true),
                     a, key, mp ? "1" : "0", sv);
                 // Anything except WriteToMp is settled locally; the baseline is stored only when
                 // the local value is accepted.
                 if (d.Action != FieldAction.WriteToMp) return Settle(a, key, d.Action, d.DiscardedServerChange,
-                    tx => Baselines.Put(tx, _scope, baselineKey, a.Kind, d.Next, target: key));
+                    tx => Baselines.Put(tx, _scope, baselineKey, a.Kind, d.Next, targetKey: key));
                 var raw = Json(new Dictionary<string, object?>
                 {
                     ["type"] = type, ["ref"] = target.Ref,
@@ -421,10 +421,10 @@ namespace IxviTix.Sync.Engine
                     return b.Known ? b : Snapshots.GetOrPut(tx, _scope, baselineKey, a.Kind,
                         new FieldBaseline<double?>(mp, Previous(p) is null ? null : double.Parse(Previous(p)!, CultureInfo.InvariantCulture)));
                 });
-                var d = WithProvenance(FieldReconciler.Decide(baseline, mp, sv, switches.MpToServer, @default: true),
+                var d = WithProvenance(FieldReconciler.Decide(baseline, mp, sv, switches.MpToServer, serverToMp: true),
                     a, key, mp?.ToString("R", CultureInfo.InvariantCulture), sv);
                 if (d.Action != FieldAction.WriteToMp) return Settle(a, key, d.Action, d.DiscardedServerChange,
-                    tx => Baselines.Put(tx, _scope, baselineKey, a.Kind, d.Next, target: key));
+                    tx => Baselines.Put(tx, _scope, baselineKey, a.Kind, d.Next, targetKey: key));
                 var raw = new Dictionary<string, object?>
                 {
                     ["type"] = target.EpisodeRef is null ? type : "episode",
@@ -450,7 +450,7 @@ namespace IxviTix.Sync.Engine
                 var observed = ObservedFields.ObservedAt(tx, _scope.ServerUser, a.ItemId, a.Kind);
                 // Only our own export, with the same encoded value and written strictly before the
                 // server change was observed, counts as proof.
-                return row.Has && row.Mp == mpEncoded && observed is { } at && row.At < at;
+                return row.Known && row.Value == mpEncoded && observed is { } at && row.Observed < at;
             });
             if (!proven) return d;
             // The server value becomes both sides of the new baseline, so the next decision sees
@@ -477,7 +477,7 @@ namespace IxviTix.Sync.Engine
         {
             In(tx =>
             {
-                if (action == FieldAction.AcceptLocal) putBaseline?.Invoke(tx);
+                if (action == FieldAction.None) putBaseline?.Invoke(tx);
                 if (discarded)
                 {
                     // "lost" keeps the action out of the next pull's supersession comparison (§8.2).
@@ -485,8 +485,8 @@ namespace IxviTix.Sync.Engine
                     Conflicts.Add(tx, _scope, itemKey, "discarded_server_change",
                         Json(new Dictionary<string, object?> { ["v"] = 1, ["field"] = a.Kind, ["payload"] = a.Payload }), _now());
                 }
-                // Only AcceptLocal finishes as done; every other settled action is dropped.
-                Actions.Finish(tx, _scope, a.Id, action == FieldAction.AcceptLocal ? "done" : "dropped", _now());
+                // Only None (the values agree) finishes as done; every other settled action is dropped.
+                Actions.Finish(tx, _scope, a.Id, action == FieldAction.None ? "done" : "dropped", _now());
             });
             return new FieldPlan();
         }

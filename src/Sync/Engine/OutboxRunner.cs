@@ -107,7 +107,7 @@ namespace IxviTix.Sync.Engine
                 }
 
                 // Every non-scrobble kind is paced and observed as a checkin-class request.
-                var cls = entry.Kind == "scrobble" ? RequestClass.Scrobble : RequestClass.Checkin;
+                var cls = entry.Kind == "scrobble" ? RequestClass.Scrobble : RequestClass.Write;
                 // The dispatch is marked before the send. If the process dies mid-send, the next
                 // run's ResolveInterruptedDispatches can still find the request and treat it as
                 // possibly applied remotely.
@@ -360,7 +360,7 @@ namespace IxviTix.Sync.Engine
                     if (Actions.Summary(tx, requestId).Open == 0) Outbox.Finish(tx, requestId, "done", "complete", null);
                     else Outbox.RecordAttempt(tx, requestId, "incomplete", null, _now() + (answer.Headers.RetryAfter ?? DefaultWait));
                     return true;
-                case AnswerKind.Conflict:
+                case AnswerKind.IdempotencyMismatch:
                 case AnswerKind.Refused:
                 case AnswerKind.ReplayExpired:
                     var play = Plays.ByRequest(tx, _scope, requestId);

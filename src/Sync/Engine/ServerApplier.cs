@@ -235,7 +235,7 @@ namespace IxviTix.Sync.Engine {
                         server.Ids, server.Season, server.Number, null), index);
                     // Ambiguous and missing matches are skipped silently; only an exact match gets
                     // a desired state.
-                    if (match.Kind != EpisodeMatchKind.Match) continue;
+                    if (match.Kind != EpisodeMatchKind.Matched) continue;
                     long ep = match.Episode.MpId;
                     // An episode target key is the title key plus "/ep:" and the episode id, for
                     // example "mp:42/ep:7". Episodes carry no favourite.
@@ -355,7 +355,7 @@ namespace IxviTix.Sync.Engine {
                     bool expected = ack.Item1 ? ack.Item2 == "1" : want.Favorite.Value;
                     var d = FieldReconciler.Decide(
                         Baselines.Get<bool>(tx, _scope, itemKey, "favorite", want.TargetKey),
-                        expected, data.IsFavorite, confirmation: true, deletionEvidence: true);
+                        expected, data.IsFavorite, mpToServer: true, serverToMp: true);
                     Act(tx, d, itemKey, want.TargetKey, "favorite", item.ItemId,
                         expected ? "1" : "0", Flag(data.IsFavorite), lost, v => {
                             change.IsFavorite = v;
@@ -373,7 +373,7 @@ namespace IxviTix.Sync.Engine {
                         : want.Rating;
                     var d = FieldReconciler.Decide(
                         Baselines.Get<double?>(tx, _scope, itemKey, "rating", want.TargetKey),
-                        expected, data.Rating, confirmation: true, deletionEvidence: true);
+                        expected, data.Rating, mpToServer: true, serverToMp: true);
                     Act(tx, d, itemKey, want.TargetKey, "rating", item.ItemId,
                         R(expected), R(data.Rating), lost, v => {
                             // A null rating wish becomes an explicit clear rather than an unset
@@ -462,7 +462,7 @@ namespace IxviTix.Sync.Engine {
                 lost.Add(field);
             }
             switch (d.Action) {
-                case FieldAction.NextBaseline:
+                case FieldAction.None:
                     // Baseline steps are written in the caller's transaction; server writes are
                     // only collected here.
                     Baselines.Put(tx, _scope, itemKey, field, d.Next, targetKey); break;
@@ -515,7 +515,7 @@ namespace IxviTix.Sync.Engine {
             var baseline = In(tx => Baselines.Get<bool>(tx, _scope, itemKey, "watched",
                 want.TargetKey));
             var decision = FieldReconciler.Decide(baseline, wExp, data.Played,
-                confirmation: true, deletionEvidence: true);
+                mpToServer: true, serverToMp: true);
             // For example, a wish of (true, 0, null) projects a count of 1, so a watched item
             // never shows zero plays.
             int mpCount = Math.Max(1, wCount);   // a watched copy never forgets a single watch
@@ -539,7 +539,7 @@ namespace IxviTix.Sync.Engine {
                 var verification = await VerifyClearAsync(hold, link, want, current,
                     since, ct).ConfigureAwait(false);
                 var unwatch = UnwatchRules.Decide(verification,
-                    canApplyOnServer: true, vetoed: WatchedGuarded(group, want));
+                    mpToServerOn: true, newerLocalPlayPending: WatchedGuarded(group, want));
                 // A settled outcome ends the observation.
                 if (unwatch == UnwatchDecision.ApplyOnServer
                         || unwatch == UnwatchDecision.PreserveAndRemap)
@@ -589,7 +589,7 @@ namespace IxviTix.Sync.Engine {
             }
             // Runs after any summary repair that did not return, so the watched baseline also
             // advances when no write is needed.
-            if (decision.Action == FieldAction.NextBaseline)
+            if (decision.Action == FieldAction.None)
                 In(tx => Baselines.Put(tx, _scope, itemKey, "watched", decision.Next,
                     want.TargetKey));
             return null;
@@ -647,7 +647,7 @@ namespace IxviTix.Sync.Engine {
                         "v1/library/check?ids=" + string.Join(",", refs.Select(Uri.EscapeDataString)),
                         null, null, ct).ConfigureAwait(false);
                     _pacer.Observe(RequestClass.Request, answer);
-                    if (answer.Kind != ApiAnswerKind.Success)
+                    if (answer.Kind != AnswerKind.Ok)
                         return UnwatchVerification.Unavailable;
                     var document = System.Text.Json.JsonDocument.Parse(answer.Body);
                     var items = document.RootElement.GetProperty("items");
@@ -676,7 +676,7 @@ namespace IxviTix.Sync.Engine {
                             max = Math.Max(max, plays.GetInt32());
                     }
                     // A unwatch is confirmed only when no entry reports any plays.
-                    return max == 0 ? UnwatchVerification.ConfirmedUnwatched
+                    return max == 0 ? UnwatchVerification.Verified
                                     : UnwatchVerification.WatchedAgain;
                 }
                 // An episode is verified by re-reading the title's episode tree: only a tree
@@ -690,8 +690,8 @@ namespace IxviTix.Sync.Engine {
                 if (index == null) return UnwatchVerification.Unavailable;
                 // Only the item's provider ids are matched; season and number are ignored here.
                 var match = EpisodeMatcher.Match(new ServerEpisode("", current, null, null, null), index);
-                return match.Kind == EpisodeMatchKind.Match && match.Episode.MpId == want.Episode
-                    ? UnwatchVerification.ConfirmedUnwatched : UnwatchVerification.MappingInvalid;
+                return match.Kind == EpisodeMatchKind.Matched && match.Episode.MpId == want.Episode
+                    ? UnwatchVerification.Verified : UnwatchVerification.MappingInvalid;
             } catch (Exception ex) when (ex is System.Text.Json.JsonException
                     || ex is System.Collections.Generic.KeyNotFoundException
                     || ex is System.InvalidOperationException

@@ -336,10 +336,10 @@ public sealed class SyncRuntime
             var attempt = LinkAttempts.Latest(tx, serverUser);
             var status = new UserStatus
             {
-                State = connection is null ? LinkState.Idle
+                State = connection is null ? LinkState.NotLinked
                     : connection.State == ConnectionState.Unlinked ? LinkState.Unlinked
                     : connection.State == ConnectionState.NeedsRelink ? LinkState.NeedsRelink
-                    : LinkState.Connected,
+                    : LinkState.Linked,
                 Settings = UserSettings.Read(tx, serverUser, _profile),
                 PendingReleases = ReleaseObligations.Of(tx, serverUser).Count,
                 ReviewItems = Outbox.ForReview(tx, serverUser, 1000).Count(e => e.State == "review")

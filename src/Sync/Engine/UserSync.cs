@@ -102,7 +102,7 @@ internal static class TargetIdentity
             new Core.ServerEpisode(item.ItemId, item.Ids, null, null, null), index);
         // Only a confident episode match counts as proof; anything weaker leaves it Unknown, so it
         // never rules a copy out.
-        if (match.Kind != Core.MatchKind.Confident) return SameTarget.Unknown;
+        if (match.Kind != Core.EpisodeMatchKind.Matched) return SameTarget.Unknown;
         return match.Episode.MpId == episode ? SameTarget.Yes : SameTarget.No;
     }
 }
@@ -282,7 +282,7 @@ public sealed class UserSync
             tx.Commit();
         }
         // Only an active connection syncs; null means no next run is scheduled.
-        if (conn is null || conn.State != ConnectionState.Active) return null;
+        if (conn is null || conn.State != ConnectionState.Linked) return null;
         LinkBinding link = conn.Binding;
         Parts parts = PartsFor(conn.Account);
         DateTimeOffset next = _now() + FeedEvery
@@ -300,7 +300,7 @@ public sealed class UserSync
                 // Planning and applying wait until the replica has finished at least one full
                 // generation; before that the local copy of the account is incomplete.
                 usable = Replica.Generations(tx, new Scope(_serverUser, conn.Account))
-                    .Finished != 0;
+                    .Generation != 0;
                 tx.Commit();
             }
             // Recovery runs every pass, even when reporting is off or the replica is not yet
@@ -413,7 +413,7 @@ public sealed class UserSync
         parts.Pacer.Observe(RequestClass.Request, answer);
         // A failed request leaves the previous flags and the timestamp in place, so the check is
         // retried on the next pass.
-        if (answer.Kind != AnswerKind.Success) return;
+        if (answer.Kind != AnswerKind.Ok) return;
         try
         {
             // A service counts as available unless it explicitly says available: false; a missing

@@ -192,7 +192,7 @@ namespace IxviTix.Sync.Persistence
         /// <summary>The server's verdict on one item: only a final verdict ends its action, as done or
         /// for review. True when this call ended it.</summary>
         public static bool RecordItemOutcome(ISqlTransaction tx, Guid requestId, int index, string status, string? reason,
-            bool final, bool needsReview, DateTimeOffset now)
+            bool final, bool recordsFault, DateTimeOffset now)
         {
             // The final = 0 guard makes a repeated verdict a no-op, so an action is never ended
             // twice and the open cost is never reduced twice.
@@ -204,7 +204,7 @@ namespace IxviTix.Sync.Persistence
             // change is left as retired.
             tx.Execute(@"UPDATE actions SET state = $2, updated_at = $3 WHERE state = $4
                 AND id = (SELECT action_id FROM request_items WHERE request_id = $1 AND item_index = $5)",
-                requestId.ToString("N"), needsReview ? Review : Done, Time.ToMs(now), Frozen, (long)index);
+                requestId.ToString("N"), recordsFault ? Review : Done, Time.ToMs(now), Frozen, (long)index);
             return true;
         }
 
@@ -214,7 +214,7 @@ namespace IxviTix.Sync.Persistence
             "SELECT COALESCE(SUM(cost), 0) FROM request_items WHERE request_id = $1 AND final = 0",
             requestId.ToString("N"))[0].Long(0)!.Value;
 
-        public static IReadOnlyList<(int Index, string ActionId, bool Final)> ItemsOf(ISqlTransaction tx, Guid requestId)
+        public static IReadOnlyList<(int Index, string ActionId, bool Settled)> ItemsOf(ISqlTransaction tx, Guid requestId)
         {
             var list = new List<(int, string, bool)>();
             foreach (var r in tx.Query("SELECT item_index, action_id, final FROM request_items WHERE request_id = $1 ORDER BY item_index",

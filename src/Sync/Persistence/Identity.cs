@@ -39,7 +39,7 @@ namespace IxviTix.Sync.Persistence
             // Found entries live 24 hours, others one hour, e.g. a miss checked at 10:00 is asked
             // again from 11:00; an expired entry reads as null but is kept until PutLookup
             // overwrites it.
-            var ttl = hit.State == TitleLookupState.Found ? KnownFor : UnknownFor;
+            var ttl = hit.State == TitleLookupState.Known ? KnownFor : UnknownFor;
             return now - hit.CheckedAt < ttl ? hit : null;
         }
 
@@ -113,7 +113,7 @@ namespace IxviTix.Sync.Persistence
         public static readonly TimeSpan TraversalFor = TimeSpan.FromHours(24);
 
         // The traversal and its rows, or null when there is none or its epoch has elapsed.
-        public static (long Epoch, string? Cursor, DateTimeOffset StartedAt)? Traversal(ISqlTransaction tx, Scope s, long show, DateTimeOffset now)
+        public static (long StructureEpoch, string? Cursor, DateTimeOffset Age)? Traversal(ISqlTransaction tx, Scope s, long show, DateTimeOffset now)
         {
             var rows = tx.Query(
                 "SELECT epoch, cursor, started_at FROM index_traversal WHERE server_user = $1 AND account = $2 AND show_mp_id = $3",
