@@ -81,7 +81,7 @@ internal static class EmbyMapping
         Runtime = item.RunTimeTicks is { } runTime ? TimeSpan.FromTicks(runTime) : null,
         UserData = data is null ? null : Data(data),
         SeriesItemId = item is Episode episode ? episode.Series is { } series ? Id(series.InternalId) : null : null,
-        SeriesIds = item is Episode ? Ids(((Episode)item).Series?.ProviderIds) : null,
+        SeriesIds = item is Episode ? Ids(((Episode)item).Series?.ProviderIds) : new ProviderIds(null, null, null),
         Season = item is Episode e ? e.ParentIndexNumber : null,
         Number = item is Episode ep ? ep.IndexNumber : null,
         NumberEnd = item is Episode multi ? multi.IndexNumberEnd : null
@@ -134,6 +134,7 @@ internal static class EmbyMapping
         UserDataSaveReason.PlaybackFinished => SaveReason.PlaybackFinished,
         UserDataSaveReason.TogglePlayed => SaveReason.TogglePlayed,
         UserDataSaveReason.UpdateUserRating => SaveReason.UpdateUserRating,
+        UserDataSaveReason.UpdateUserData => SaveReason.UpdateUserData,
         UserDataSaveReason.Import => SaveReason.Import,
         _ => SaveReason.Other
     };
