@@ -135,8 +135,15 @@ public sealed class Server : IDisposable
     {
         var account = PlatformServer.NewAccount();
         await PlatformServer.AnswerAsync((Status)As(user).Post(new MeLink()), account);
-        await UntilAsync(user, s => s.State == "Linked");
+        await LinkedAsync(user);
         return account;
+    }
+
+    /// <summary>Waits for the link and the first linked pass: the baseline taken, the capabilities read.</summary>
+    public async Task LinkedAsync(User user)
+    {
+        await UntilAsync(user, s => s.State == "Linked");
+        await EventuallyAsync(() => Task.FromResult(Entry.Runtime!.SyncOf(EmbyMapping.Id(user.InternalId))?.ScrobbleAllowed == true));
     }
 
     public UserItemData Data(User user, BaseItem item) => UserData.GetUserData(user, item)!;
