@@ -38,6 +38,37 @@ public class AccountJobTests
     }
 
     [Fact]
+    public async Task A_link_fails_while_another_integration_holds_the_account_and_a_released_one_asks_for_a_relink()
+    {
+        using var server = new Server();
+        var held = PlatformServer.NewAccount();
+        (await PlatformServer.Http.PostAsync(PlatformServer.Url + "person/" + held + "/integration",
+            new StringContent("{\"kind\":\"webhook\"}"))).EnsureSuccessStatusCode();
+        await PlatformServer.AnswerAsync((Status)server.As(server.Ann).Post(new MeLink()), held);
+        Assert.Equal("webhook_connected", (await server.UntilAsync(server.Ann, s => s.State == "Failed")).Failure);
+
+        var account = await server.LinkAsync(server.Admin);
+        (await PlatformServer.Http.DeleteAsync(PlatformServer.Url + "person/" + account + "/integration")).EnsureSuccessStatusCode();
+        server.Save(server.Admin, server.Matrix, d => { d.Played = true; d.PlayCount = 1; }, MediaBrowser.Model.Entities.UserDataSaveReason.TogglePlayed);
+        await server.UntilAsync(server.Admin, s => s.State == "NeedsRelink");
+    }
+
+    [Fact]
+    public async Task Tokens_rotate_on_every_refresh_and_writes_still_land()
+    {
+        var platform = PlatformServer.Start("--Platform:AccessTokenSeconds=30");
+        using var server = new Server(platform);
+        var account = PlatformServer.NewAccount();
+        await PlatformServer.AnswerAsync((Status)server.As(server.Ann).Post(new MeLink()), account);
+        await server.LinkedAsync(server.Ann);
+        server.Save(server.Ann, server.Matrix, d => { d.Played = true; d.PlayCount = 1; }, MediaBrowser.Model.Entities.UserDataSaveReason.TogglePlayed);
+        await Server.EventuallyAsync(async () =>
+            (await PlatformServer.AccountAsync(account, platform))["titles"]!.AsArray().Any(t => t!["state"]!["history"] is not null));
+        Assert.Equal("Linked", server.Status(server.Ann).State);
+        Assert.True((await PlatformServer.AccountAsync(account, platform))["credentials"]![0]!["tokens"]!.AsArray().Count > 2);
+    }
+
+    [Fact]
     public async Task Unlink_revokes_the_tokens_and_releases_the_integration()
     {
         using var server = new Server();
