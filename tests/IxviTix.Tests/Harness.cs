@@ -139,11 +139,16 @@ public sealed class Server : IDisposable
         return account;
     }
 
-    /// <summary>Waits for the link and the first linked pass: the baseline taken, the capabilities read.</summary>
+    /// <summary>Waits for the link and the end of the first linked pass: the baseline taken, the capabilities
+    /// read, the platform's state applied once (what the server holds then is the starting point, not a change).</summary>
     public async Task LinkedAsync(User user)
     {
+        var id = EmbyMapping.Id(user.InternalId);
         await UntilAsync(user, s => s.State == "Linked");
-        await EventuallyAsync(() => Task.FromResult(Entry.Runtime!.SyncOf(EmbyMapping.Id(user.InternalId))?.ScrobbleAllowed == true));
+        await EventuallyAsync(() => Task.FromResult(Entry.Runtime!.SyncOf(id)?.ScrobbleAllowed == true));
+        var passes = Entry.Runtime!.PassesOf(id);
+        Entry.Runtime.Wake(id);
+        await EventuallyAsync(() => Task.FromResult(Entry.Runtime.PassesOf(id) > passes));
     }
 
     public UserItemData Data(User user, BaseItem item) => UserData.GetUserData(user, item)!;
