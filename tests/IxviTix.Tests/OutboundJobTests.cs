@@ -75,6 +75,24 @@ public class OutboundJobTests
         server.Sessions.ReportPlaybackProgress("tv", server.Ann, server.Matrix, "play-1", TimeSpan.FromMinutes(31).Ticks, isPaused: false);
         server.Sessions.ReportPlaybackStopped("tv", server.Ann, server.Matrix, "play-1", TimeSpan.FromMinutes(99).Ticks, playedToCompletion: true);
         await Until(account, 1, s => Plays(s) == 1);
+        Assert.Equal("scrobble", (string?)(await PlatformServer.TitleAsync(account, 1))!["history"]![0]!["kind"]);
+    }
+
+    [Fact]
+    public async Task Where_scrobbling_is_not_allowed_a_finished_play_goes_as_history_and_one_without_identity_to_review()
+    {
+        var platform = PlatformServer.Start("--Platform:Capabilities:ScrobbleAllowed=false");
+        using var server = new Server(platform);
+        var account = PlatformServer.NewAccount();
+        await PlatformServer.AnswerAsync((Status)server.As(server.Ann).Post(new MeLink()), account);
+        await server.UntilAsync(server.Ann, s => s.State == "Linked");
+        server.Sessions.ReportPlaybackStart("tv", server.Ann, server.Pilot, "play-1", 0);
+        server.Sessions.ReportPlaybackStopped("tv", server.Ann, server.Pilot, "play-1", 0, playedToCompletion: true);
+        server.Sessions.ReportPlaybackStart("tv", server.Ann, server.Nameless, "play-2", 0);
+        server.Sessions.ReportPlaybackStopped("tv", server.Ann, server.Nameless, "play-2", 0, playedToCompletion: true);
+        await Server.EventuallyAsync(async () =>
+            (await PlatformServer.AccountAsync(account, platform))["titles"]!.AsArray().Any(t => Plays(t!["state"], 1001) == 1));
+        await server.UntilAsync(server.Ann, s => s.ReviewItems == 1);
     }
 
     [Fact]

@@ -141,21 +141,23 @@ namespace IxviTix.Sync.Engine
             // The attempt is begun under the user's gate, so it cannot race an
             // unlink.
             string attemptId;
+            PendingCode pending;
             using (await this._gate.EnterAsync(serverUser, ct).ConfigureAwait(false))
             {
                 // The attempt row is committed before the code is returned or any poller starts.
                 attemptId = this.In(tx => LinkAttempts.Begin(tx, serverUser, this._now()));
-            }
 
-            var pending = new PendingCode
-            {
-                AttemptId = attemptId,
-                Start = new LinkStart(start.UserCode, start.VerificationUri,
-                    this._now().AddSeconds(start.ExpiresIn))
-            };
-            // Replaces any earlier code for this user. The earlier poller ends at its next check,
-            // once its attempt is no longer the current live one.
-            this._codes[serverUser] = pending;
+                pending = new PendingCode
+                {
+                    AttemptId = attemptId,
+                    Start = new LinkStart(start.UserCode, start.VerificationUri,
+                        this._now().AddSeconds(start.ExpiresIn))
+                };
+                // Replaces any earlier code for this user. The earlier poller ends at its next check,
+                // once its attempt is no longer the current live one. Held under the gate with the
+                // attempt, so recovery never sees the attempt without its code.
+                this._codes[serverUser] = pending;
+            }
 
             // The poller outlives the response and the caller's cancellation;
             // only Stop ends it.
@@ -558,8 +560,11 @@ namespace IxviTix.Sync.Engine
                 {
                     // A waiting attempt is left alone only while its code is
                     // still held here.
-                    if (this._codes.TryGetValue(serverUser, out var code) && code.AttemptId == a.Id) continue;
-                    this.In(tx => LinkAttempts.Fail(tx, a.Id, "restarted", this._now()));
+                    using (await this._gate.EnterAsync(serverUser, ct).ConfigureAwait(false))
+                    {
+                        if (this._codes.TryGetValue(serverUser, out var code) && code.AttemptId == a.Id) continue;
+                        this.In(tx => LinkAttempts.Fail(tx, a.Id, "restarted", this._now()));
+                    }
                     continue;
                 }
                 {
