@@ -50,6 +50,7 @@ public static class Host
         var library = new LibraryManager();
         var userData = new UserDataManager(library);
         foreach (var u in seed.Users) users.AddUser(u.Name, u.Administrator, u.Token);
+        users.RegisterUserSetting("trakt", typeof(TraktUserSetting)); // as the other plug-in does at load
         foreach (var item in seed.Items) AddItem(library, item);
 
         var paths = new ApplicationPaths(Path.GetFullPath(settings.DataPath));

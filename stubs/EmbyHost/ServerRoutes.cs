@@ -45,6 +45,18 @@ internal static class ServerRoutes
         me.MapPost("/RatedItems/{id:long}", (HttpContext c, long id, double value) => Save(c, id, UserDataSaveReason.UpdateUserData, d => d.Rating = value));
         me.MapDelete("/RatedItems/{id:long}", (HttpContext c, long id) => Save(c, id, UserDataSaveReason.UpdateUserData, d => d.Rating = null));
 
+        // Signing in to and out of the other plug-in: its user setting, stored as it stores it.
+        me.MapPost("/Trakt", (HttpContext c, TraktUserSetting setting) => Guard(() =>
+        {
+            s.Users.SetUserSetting(s.Caller(c).InternalId, "trakt", setting);
+            return null;
+        }));
+        me.MapDelete("/Trakt", (HttpContext c) => Guard(() =>
+        {
+            s.Users.SetUserSetting(s.Caller(c).InternalId, "trakt", null);
+            return null;
+        }));
+
         // Playback reports: the session manager saves the user's data and raises the events.
         IResult Report(HttpContext c, Play p, Action<string, User, BaseItem> report) => Guard(() =>
         {

@@ -1,0 +1,7 @@
+// Stand-in for the other plug-in's user setting: that plug-in registers it under "trakt" when it loads; a signed-in user has an AccessToken.
+namespace EmbyHost;
+
+public sealed class TraktUserSetting
+{
+    public string? AccessToken { get; set; }
+}
