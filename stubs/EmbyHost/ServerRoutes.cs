@@ -46,16 +46,13 @@ internal static class ServerRoutes
         me.MapDelete("/RatedItems/{id:long}", (HttpContext c, long id) => Save(c, id, UserDataSaveReason.UpdateUserData, d => d.Rating = null));
 
         // Signing in to and out of the other plug-in: its user setting, stored as it stores it.
-        me.MapPost("/Trakt", (HttpContext c, TraktUserSetting setting) => Guard(() =>
+        IResult Trakt(HttpContext c, TraktUserSetting? setting) => Guard(() =>
         {
             s.Users.SetUserSetting(s.Caller(c).InternalId, "trakt", setting);
             return null;
-        }));
-        me.MapDelete("/Trakt", (HttpContext c) => Guard(() =>
-        {
-            s.Users.SetUserSetting(s.Caller(c).InternalId, "trakt", null);
-            return null;
-        }));
+        });
+        me.MapPost("/Trakt", (HttpContext c, TraktUserSetting setting) => Trakt(c, setting));
+        me.MapDelete("/Trakt", (HttpContext c) => Trakt(c, null));
 
         // Playback reports: the session manager saves the user's data and raises the events.
         IResult Report(HttpContext c, Play p, Action<string, User, BaseItem> report) => Guard(() =>
