@@ -58,9 +58,7 @@ public class AccountJobTests
     {
         var platform = PlatformServer.Start("--Platform:AccessTokenSeconds=30");
         using var server = new Server(platform);
-        var account = PlatformServer.NewAccount();
-        await PlatformServer.AnswerAsync((Status)server.As(server.Ann).Post(new MeLink()), account);
-        await server.LinkedAsync(server.Ann);
+        var account = await server.LinkAsync(server.Ann);
         server.Save(server.Ann, server.Matrix, d => { d.Played = true; d.PlayCount = 1; }, MediaBrowser.Model.Entities.UserDataSaveReason.TogglePlayed);
         await Server.EventuallyAsync(async () =>
             (await PlatformServer.AccountAsync(account, platform))["titles"]!.AsArray().Any(t => t!["state"]!["history"] is not null));

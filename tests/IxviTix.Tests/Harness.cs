@@ -130,10 +130,10 @@ public sealed class Server : IDisposable
         Assert.Fail("the condition never held");
     }
 
-    /// <summary>Links the user's own account, the person approving the code on the platform.</summary>
-    public async Task<string> LinkAsync(User user)
+    /// <summary>Links the user to the account (a new one when none is given), the person approving the code on the platform.</summary>
+    public async Task<string> LinkAsync(User user, string? account = null)
     {
-        var account = PlatformServer.NewAccount();
+        account ??= PlatformServer.NewAccount();
         await PlatformServer.AnswerAsync((Status)As(user).Post(new MeLink()), account);
         await LinkedAsync(user);
         return account;

@@ -52,9 +52,8 @@ public class OutboundJobTests
         var account = PlatformServer.NewAccount();
         await PlatformServer.ActAsync(account, "library", new { @ref = "tmdb:movie:603" });
         using var server = new Server();
-        await PlatformServer.AnswerAsync((Status)server.As(server.Ann).Post(new MeLink()), account);
         // The first pass takes the baseline; a save seen before it is only a first observation.
-        await server.LinkedAsync(server.Ann);
+        await server.LinkAsync(server.Ann, account);
         server.Save(server.Ann, server.Matrix, d => { d.IsFavorite = true; d.Rating = 8; }, UpdateUserData);
         await Until(account, 1, s => (bool?)s?["library"]?["favorite"] == true && (double?)s?["library"]?["rating"] == 8);
         server.Save(server.Ann, server.Inception, d => d.IsFavorite = true, UpdateUserData);
