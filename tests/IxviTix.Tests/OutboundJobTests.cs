@@ -31,6 +31,10 @@ public class OutboundJobTests
         await Until(account, 10, s => Plays(s, 1001) == 1);
         Played(server, server.Matrix, false);
         await Until(account, 1, s => Plays(s) == 0);
+        // Another episode of the show watched right after an unplay leaves that unwatch standing.
+        Played(server, server.Pilot, false);
+        Played(server, server.Second, true);
+        await Until(account, 10, s => Plays(s, 1001) == 0 && Plays(s, 1002) == 1);
     }
 
     [Fact]

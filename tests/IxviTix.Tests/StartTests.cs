@@ -1,5 +1,8 @@
 using IxviTix.Emby;
+using IxviTix.Sync.Api;
 using IxviTix.Sync.EmbySqlite;
+using IxviTix.Sync.Engine;
+using IxviTix.Sync.Persistence;
 using MediaBrowser.InMemory;
 using MediaBrowser.Model.Services;
 using Xunit;
@@ -62,5 +65,23 @@ public class StartTests
             Assert.NotNull(EntryPoint.StartupFailure);
             Assert.Equal(EntryPoint.StartupFailure, ((IxviTixService.StatusDto)service.Get(new MeStatus())).StartupFailure);
         }
+    }
+
+    [Fact]
+    public async Task A_user_loop_that_failed_to_build_is_built_again_on_the_next_wake()
+    {
+        var journal = new EmbyJournal(Path.Combine(Directory.CreateTempSubdirectory("ixvitix-loop-").FullName, "journal.db"), 5);
+        Schema.Migrate(journal);
+        var library = new LibraryManager();
+        var userData = new UserDataManager(library);
+        var host = new EmbyMediaServer(library, new UserManager(), userData, new SessionManager(userData), new PlaylistManager(library), new ActivePlays());
+        var builds = 0;
+        var runtime = new SyncRuntime(journal, host, new PlatformTransport(new HttpClient(), new Uri(PlatformServer.Url), "test"),
+            () => ++builds == 1 ? throw new InvalidOperationException("configuration unavailable") : new LinkOptions(), HostProfile.Emby, "test");
+        runtime.Start();
+        Assert.Throws<InvalidOperationException>(() => runtime.Wake("1"));
+        runtime.Wake("1");
+        Assert.NotNull(runtime.SyncOf("1"));
+        await runtime.StopAsync();
     }
 }

@@ -34,10 +34,10 @@ public static class CompletionRouter
                     CompletionOutcome.Refused => CompletionNext.HoldForReview,
                     _ => CompletionNext.RetrySameRequest // NotFoundInFeed: ambiguity
                 };
-            // Only History with PremiumRequired switches route; all other unbegun pairs begin an
-            // attempt.
+            // Only Scrobble with PremiumRequired switches route, to History; all other unbegun
+            // pairs begin an attempt.
             default: // NotAttempted
-                if (route == CompletionRoute.History && outcome == CompletionOutcome.PremiumRequired)
+                if (route == CompletionRoute.Scrobble && outcome == CompletionOutcome.PremiumRequired)
                     return CompletionNext.SwitchToHistory; // nothing was sent yet
                 return CompletionNext.BeginAttempt;
         }

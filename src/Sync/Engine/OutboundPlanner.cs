@@ -410,7 +410,8 @@ namespace IxviTix.Sync.Engine
             }
             else
             {
-                var sv = p.GetProperty("value").GetDouble();
+                // A cleared rating is a null value, meaning no rating, as in Encoded.
+                var sv = p.GetProperty("value") is { ValueKind: JsonValueKind.Number } v ? v.GetDouble() : (double?)null;
                 // A known ack with a null value means no rating on MP; the value is parsed
                 // invariantly to match how Encoded writes it.
                 double? mp = ack.Known ? ack.Value is null ? null : double.Parse(ack.Value, CultureInfo.InvariantCulture)

@@ -244,6 +244,7 @@ namespace IxviTix.Sync.Engine
 
             var superseded = new HashSet<string>(StringComparer.Ordinal);
             var anyUnresolved = false;
+            var unresolved = new List<ActionRecord>();
             var needs = new List<long>();
             foreach (var x in live)
             {
@@ -253,6 +254,7 @@ namespace IxviTix.Sync.Engine
                 else if (standing == UnwatchStanding.Unresolved)
                 {
                     anyUnresolved = true;
+                    unresolved.Add(x.Action);
                     if (x.Action.TargetKey != null && TryParseKey(x.Action.TargetKey, out var t, out var s)
                         && s != null && Identity.Index(tx, t, _now(), null, Identity.IndexFor) == null && !needs.Contains(t)) needs.Add(t);
                 }
@@ -268,7 +270,7 @@ namespace IxviTix.Sync.Engine
             if (!anyUnresolved) return Verdict.Ready;
             // An unwatch whose target is still unresolved once OutboundPlanner.WaitLimit has
             // passed since it was observed stops waiting and goes to review.
-            if (live.Any(x => _now() - x.Action.ObservedAt >= OutboundPlanner.WaitLimit))
+            if (unresolved.Any(a => _now() - a.ObservedAt >= OutboundPlanner.WaitLimit))
             {
                 // A target still unresolved after the wait.
                 ToReviewUnknown(tx, id, "unwatch_unresolved");

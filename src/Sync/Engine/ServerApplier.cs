@@ -629,8 +629,8 @@ namespace IxviTix.Sync.Engine {
         private async Task<UnwatchVerification> VerifyClearAsync(GateHold hold,
             LinkBinding link, Desired want, ProviderIds current, DateTimeOffset since,
             CancellationToken ct) {
-            // A title gone from the Replica gives a null view here, which ReplicaView.Of receives
-            // unguarded.
+            // A title gone from the Replica gives a null title here, which ReplicaView.Of reads as
+            // an empty view: nothing watched.
             var view = In(tx => ReplicaView.Of(Replica.Title(tx, _scope, want.Title)));
             bool still = want.Episode == null ? view.MovieWatched().Item1 : view.EpisodeWatched(want.Episode.Value).Item1;
             // If the service shows the title watched again, the unwatch is abandoned before any
@@ -649,7 +649,7 @@ namespace IxviTix.Sync.Engine {
                     _pacer.Observe(RequestClass.Request, answer);
                     if (answer.Kind != AnswerKind.Ok)
                         return UnwatchVerification.Unavailable;
-                    var document = System.Text.Json.JsonDocument.Parse(answer.Body);
+                    using var document = System.Text.Json.JsonDocument.Parse(answer.Body);
                     var items = document.RootElement.GetProperty("items");
                     // A reply with a different number of entries than ids sent cannot be matched,
                     // so the unwatch waits.

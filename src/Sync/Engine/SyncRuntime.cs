@@ -475,7 +475,8 @@ public sealed class SyncRuntime
     }
 
     private UserLoop Loop(string serverUser)
-        => _loops.GetOrAdd(serverUser, user => new Lazy<UserLoop>(() =>
+    {
+        var lazy = _loops.GetOrAdd(serverUser, user => new Lazy<UserLoop>(() =>
         {
             var options = _link();
             var loop = new UserLoop { User = user };
@@ -493,7 +494,12 @@ public sealed class SyncRuntime
             // together.
             loop.Task = Task.Run(() => RunAsync(loop, _stop.Token));
             return loop;
-        }, LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+        }, LazyThreadSafetyMode.ExecutionAndPublication));
+        // A loop that failed to build is forgotten, so the next wake or event builds it again
+        // instead of meeting the cached exception.
+        try { return lazy.Value; }
+        catch { _loops.TryRemove(new KeyValuePair<string, Lazy<UserLoop>>(serverUser, lazy)); throw; }
+    }
 
     private UserSettings Settings(string serverUser)
         => In(tx => UserSettings.Read(tx, serverUser, _profile));

@@ -150,9 +150,9 @@ internal static class UnwatchClassifier
             SameTarget proof = item is null ? SameTarget.Unknown
                 : episode is null ? TargetIdentity.Movie(tx, scope, item.Ids, title)
                 : TargetIdentity.Episode(tx, item, title, episode.Value, now);
-            // A copy proven to belong to another target makes the unwatch obsolete, as it is the
-            // same title seen elsewhere.
-            if (proof == SameTarget.No) return UnwatchStanding.Obsolete;
+            // A copy proven to be this same target makes the unwatch obsolete, as it is the same
+            // title watched again elsewhere; a copy proven to be another target says nothing.
+            if (proof == SameTarget.Yes) return UnwatchStanding.Obsolete;
             if (proof == SameTarget.Unknown) unproven = true;
         }
         return unproven ? UnwatchStanding.Unresolved : UnwatchStanding.Valid;
@@ -418,7 +418,8 @@ public sealed class UserSync
         {
             // A service counts as available unless it explicitly says available: false; a missing
             // or malformed entry leaves it on.
-            JsonElement root = JsonDocument.Parse(answer.Body).RootElement;
+            using JsonDocument document = JsonDocument.Parse(answer.Body);
+            JsonElement root = document.RootElement;
             _scrobbleAllowed = root.TryGetProperty("scrobble", out JsonElement scrobble) &&
                                scrobble.ValueKind == JsonValueKind.Object &&
                                scrobble.TryGetProperty("allowed", out JsonElement a) &&
