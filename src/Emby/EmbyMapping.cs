@@ -99,9 +99,9 @@ internal static class EmbyMapping
             var covered = new System.Collections.Generic.List<ProviderIds> { self };
             for (var n = first + 1; n <= last; n++)
             {
-                // Later entries are null placeholders, one per extra number: E01-E03 gives three
-                // entries, two of them null.
-                covered.Add(null!);
+                // Later entries carry no ids, one per extra number: E01-E03 gives three entries,
+                // two of them empty.
+                covered.Add(new ProviderIds(null, null, null));
             }
             return covered;
         }
