@@ -84,7 +84,7 @@ namespace IxviTix.Sync.Engine {
             // Nothing is applied until the baseline pass is done and the Replica has a nonzero
             // first generation. Without a baseline every server value would look like a change to
             // overwrite.
-            if (!In(tx => BaselineState.Done(tx, User) && Replica.Generations(tx, _scope).Item1 != 0)) return null;
+            if (!In(tx => BaselineState.Done(tx, User) && Replica.Generations(tx, _scope).Generation != 0)) return null;
 
             // Claims left over from an earlier run are resolved before any new one is made.
             await RecoverAsync(hold, ct).ConfigureAwait(false);
@@ -145,9 +145,9 @@ namespace IxviTix.Sync.Engine {
                         // different instants.
                         var now = _now();
                         // Only an item without a recorded observation gets a baseline observation.
-                        bool observed = !ObservedFields.Get(tx, User, item.ItemId, "played").Item1;
+                        bool unobserved = !ObservedFields.Get(tx, User, item.ItemId, "played").Exists;
                         Intake.Discovered(tx, _scope, item, now);
-                        if (observed) BaselinePass.Observe(tx, User, item, now);
+                        if (unobserved) BaselinePass.Observe(tx, User, item, now);
                     }
                 });
                 cursor = page.Next;
@@ -300,14 +300,14 @@ namespace IxviTix.Sync.Engine {
             // Series and episodes are looked up as "show" titles, movies as "movie".
             string type = item.Kind == "movie" ? "movie" : "show";
             return TargetIdentity.Pairs(item.Kind == "episode" ? item.SeriesIds : item.Ids)
-                .Any(p => Replica.TitlesBy(tx, _scope, p.Item1, p.Item2, type)
+                .Any(p => Replica.TitlesBy(tx, _scope, p.Provider, p.Value, type)
                                  .Any(t => t != title));
         }
 
         /// <summary>A watched projection for the journal: no timestamp once the title is
         /// watchless.</summary>
-        private static (bool, int, DateTimeOffset?) Summary((bool, int, bool, DateTimeOffset?) w)
-            => (w.Item1, w.Item2, w.Item3 && w.Item2 == 0 ? null : w.Item4);
+        private static (bool Watched, int Count, DateTimeOffset? Last) Summary((bool Watched, int Count, bool Claimed, DateTimeOffset? Last) w)
+            => (w.Watched, w.Count, w.Claimed && w.Count == 0 ? null : w.Last);
 
         private List<ServerItemRecord> Mapped(long media, string kind) =>
             In(tx => TargetIdentity.Mapped(tx, _scope, media, kind));
@@ -335,8 +335,8 @@ namespace IxviTix.Sync.Engine {
             if (!done.Add(itemKey + "|" + want.TargetKey)) return null;
 
             var change = new UserDataChange();
-            var pending = new List<(string Field, string MpEnc, string ExpectedEnc,
-                                    string ServerEnc, string Summary)>();
+            var pending = new List<(string Field, string PreimageEnc, string ExpectedEnc,
+                                    string MpEnc, string Summary)>();
             var lost = new List<string>();
             DateTimeOffset? retry = null;
             bool fenced = false;
@@ -352,7 +352,7 @@ namespace IxviTix.Sync.Engine {
                     var ack = FieldAcks.Get(tx, _scope, want.TargetKey, "favorite");
                     // An acknowledged service-side value wins over the Replica's wish. For
                     // example, ack "1" makes the expected favourite true.
-                    bool expected = ack.Item1 ? ack.Item2 == "1" : want.Favorite.Value;
+                    bool expected = ack.Known ? ack.Value == "1" : want.Favorite.Value;
                     var d = FieldReconciler.Decide(
                         Baselines.Get<bool>(tx, _scope, itemKey, "favorite", want.TargetKey),
                         expected, data.IsFavorite, mpToServer: true, serverToMp: true);
@@ -367,19 +367,19 @@ namespace IxviTix.Sync.Engine {
                 if (want.RatingApplies && switches.RatingsToServer && want.InLibrary
                         && !Fenced(tx, "rating")) {
                     var ack = FieldAcks.Get(tx, _scope, want.TargetKey, "rating");
-                    double? expected = ack.Item1
-                        ? (ack.Item2 == null ? (double?)null
-                                             : double.Parse(ack.Item2, CultureInfo.InvariantCulture))
+                    double? expected = ack.Known
+                        ? (ack.Value == null ? (double?)null
+                                             : double.Parse(ack.Value, CultureInfo.InvariantCulture))
                         : want.Rating;
                     var d = FieldReconciler.Decide(
                         Baselines.Get<double?>(tx, _scope, itemKey, "rating", want.TargetKey),
                         expected, data.Rating, mpToServer: true, serverToMp: true);
                     Act(tx, d, itemKey, want.TargetKey, "rating", item.ItemId,
-                        R(expected), R(data.Rating), lost, v => {
+                        RatingText(expected), RatingText(data.Rating), lost, v => {
                             // A null rating wish becomes an explicit clear rather than an unset
                             // field.
                             if (v == null) change.ClearRating = true; else change.Rating = v;
-                            pending.Add(("rating", R(data.Rating), R(v), R(v), null));
+                            pending.Add(("rating", RatingText(data.Rating), RatingText(v), RatingText(v), null));
                         });
                 }
             });
@@ -405,20 +405,20 @@ namespace IxviTix.Sync.Engine {
                     var pt = want.Point.Value;
                     // A service position is written only if it is newer than the server's last
                     // observed position and the last exported position, and differs from the
-                    // current one. Ticks are multiplied by 10000, so 1500 becomes 15,000,000
+                    // current one. Milliseconds become server ticks, so 1500 becomes 15,000,000
                     // server ticks.
                     if ((obsAt == null || pt.At > obsAt.Value)
                         && (!posBaseline.Known || pt.At.ToUnixTimeMilliseconds() > posBaseline.Mp)
-                        && pt.Ticks * 10000L != data.PlaybackPositionTicks) {
-                        change.PlaybackPositionTicks = pt.Ticks * 10000L;
-                        pending.Add(("position", T(data.PlaybackPositionTicks),
-                            T(change.PlaybackPositionTicks.Value),
+                        && pt.PositionMs * TimeSpan.TicksPerMillisecond != data.PlaybackPositionTicks) {
+                        change.PlaybackPositionTicks = pt.PositionMs * TimeSpan.TicksPerMillisecond;
+                        pending.Add(("position", TicksText(data.PlaybackPositionTicks),
+                            TicksText(change.PlaybackPositionTicks.Value),
                             pt.At.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture), null));
                     }
                 } else if (posBaseline.Known && posBaseline.Server != 0
                         && posBaseline.Server == data.PlaybackPositionTicks && Completed(want, posBaseline.Mp)) {
                     change.PlaybackPositionTicks = 0;
-                    pending.Add(("position", T(data.PlaybackPositionTicks), "0",
+                    pending.Add(("position", TicksText(data.PlaybackPositionTicks), "0",
                         posBaseline.Mp.ToString(CultureInfo.InvariantCulture), null));
                 }
             }
@@ -438,10 +438,10 @@ namespace IxviTix.Sync.Engine {
 
         private static bool Completed(Desired want, long pointEventAtMs) =>
             // Compared at millisecond granularity.
-            want.Watched.Item1 && want.Watched.Item3 != null
-            && want.Watched.Item3.Value.ToUnixTimeMilliseconds() >= pointEventAtMs;
+            want.Watched.Watched && want.Watched.Last != null
+            && want.Watched.Last.Value.ToUnixTimeMilliseconds() >= pointEventAtMs;
 
-        private static string T(long ticks) => ticks.ToString(CultureInfo.InvariantCulture);
+        private static string TicksText(long ticks) => ticks.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>Carries out one field decision: a baseline step or a write to the server.
         /// A discarded server change counts as lost unless the export journal shows it was
@@ -456,8 +456,8 @@ namespace IxviTix.Sync.Engine {
             if (d.DiscardedServerChange) {
                 var last = TargetExports.Get(tx, _scope, targetKey, field);
                 var seen = ObservedFields.ObservedAt(tx, User, itemId, field);
-                if (last.Item1 && last.Item2 == mpEncoded && seen != null
-                        && last.Item3 < seen.Value)
+                if (last.Known && last.Value == mpEncoded && seen != null
+                        && last.Observed < seen.Value)
                     return;
                 lost.Add(field);
             }
@@ -488,17 +488,17 @@ namespace IxviTix.Sync.Engine {
                     return true;
                 // A watched value acknowledged by the service is still in flight toward it, so the
                 // server is not written until that settles.
-                if (FieldAcks.Get(tx, _scope, targetKey, "watched").Item1) return true;
-                var heading = new List<string>();
+                if (FieldAcks.Get(tx, _scope, targetKey, "watched").Known) return true;
+                var unbound = new List<string>();
                 // Watch actions not yet bound to a target block only if their item is one of this
                 // target's copies.
                 foreach (var row in tx.Query(@"SELECT DISTINCT item_id FROM actions WHERE server_user = $1 AND account = $2 AND watch = 1 AND state IN ($3, $4, $5)
                 AND target_key IS NULL", User, _scope.Account, "pending", "mapped", "frozen"))
-                    heading.Add(row.Text(0));
-                if (heading.Count == 0) return false;
+                    unbound.Add(row.Text(0));
+                if (unbound.Count == 0) return false;
                 var copies = TargetIdentity.Copies(
                     tx, _scope, want.Title, want.Episode, targetKey);
-                return heading.Any(copies.Contains);
+                return unbound.Any(copies.Contains);
             });
 
         /// <summary>The watched field of one item: a watched wish is projected with its count
@@ -508,8 +508,8 @@ namespace IxviTix.Sync.Engine {
                                                        string itemKey, IReadOnlyCollection<string> group,
                                                        Desired want, ServerUserData data,
                                                        UserDataChange change,
-                                                       List<(string Field, string MpEnc, string ExpectedEnc,
-                                                             string ServerEnc, string Summary)> pending,
+                                                       List<(string Field, string PreimageEnc, string ExpectedEnc,
+                                                             string MpEnc, string Summary)> pending,
                                                        CancellationToken ct) {
             var (wExp, wCount, wLast) = want.Watched;
             var baseline = In(tx => Baselines.Get<bool>(tx, _scope, itemKey, "watched",
@@ -554,10 +554,10 @@ namespace IxviTix.Sync.Engine {
                         // no longer holds.
                         In(tx => Conflicts.Add(tx, _scope, itemId,
                             "unwatch_mapping_invalid",
-                            System.Text.Json.JsonSerializer.Serialize(
-                                new System.Collections.Generic.Dictionary<string, object> {
+                            JsonSerializer.Serialize(
+                                new Dictionary<string, object> {
                                     ["v"] = 1, ["target"] = want.TargetKey
-                                }, (System.Text.Json.JsonSerializerOptions)null),
+                                }),
                             _now()));
                         return null;
                     case UnwatchDecision.StayPending:
@@ -574,7 +574,7 @@ namespace IxviTix.Sync.Engine {
                 var exported = In(tx => Baselines.Get<string>(tx, _scope, itemKey,
                     "watched_summary", want.TargetKey));
                 var shown = exported.Known && exported.Mp == summary;
-                if (data.PlayCount != mpCount || !SameDay(data.LastPlayedDate, wLast)) {
+                if (data.PlayCount != mpCount || !WithinASecond(data.LastPlayedDate, wLast)) {
                     if (!shown) {
                         Project(change, mpCount, wLast);
                         pending.Add(("played", "1", "1", "1", summary));
@@ -618,10 +618,10 @@ namespace IxviTix.Sync.Engine {
             DateTimeOffset? last = parts[1].Length == 0 ? (DateTimeOffset?)null
                 : DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(parts[1], CultureInfo.InvariantCulture));
             return d.PlayCount == int.Parse(parts[0], CultureInfo.InvariantCulture)
-                   && SameDay(d.LastPlayedDate, last);
+                   && WithinASecond(d.LastPlayedDate, last);
         }
 
-        private static bool SameDay(DateTimeOffset? a, DateTimeOffset? b)
+        private static bool WithinASecond(DateTimeOffset? a, DateTimeOffset? b)
             => a == null ? b == null : b != null && (a.Value - b.Value).Duration() < TimeSpan.FromSeconds(1);
 
         /// <summary>Checks an unwatch before it is applied: a movie through the library check
@@ -632,7 +632,7 @@ namespace IxviTix.Sync.Engine {
             // A title gone from the Replica gives a null title here, which ReplicaView.Of reads as
             // an empty view: nothing watched.
             var view = In(tx => ReplicaView.Of(Replica.Title(tx, _scope, want.Title)));
-            bool still = want.Episode == null ? view.MovieWatched().Item1 : view.EpisodeWatched(want.Episode.Value).Item1;
+            bool still = want.Episode == null ? view.MovieWatched().Watched : view.EpisodeWatched(want.Episode.Value).Watched;
             // If the service shows the title watched again, the unwatch is abandoned before any
             // request.
             if (still) return UnwatchVerification.WatchedAgain;
@@ -706,8 +706,8 @@ namespace IxviTix.Sync.Engine {
         private async Task<DateTimeOffset?> SaveAsync(string itemId,
                                                     IReadOnlyList<string> group, string itemKey,
                                                     Desired want, UserDataChange change,
-                                                    List<(string Field, string MpEnc, string ExpectedEnc,
-                                                          string ServerEnc, string Summary)> pending,
+                                                    List<(string Field, string PreimageEnc, string ExpectedEnc,
+                                                          string MpEnc, string Summary)> pending,
                                                     CancellationToken ct) {
             // The Trakt state, playback and watch guards are re-checked just before writing,
             // because awaits since the decision may have changed them.
@@ -719,7 +719,7 @@ namespace IxviTix.Sync.Engine {
             // Journal rows are committed before the server call, so a crash mid-write leaves rows
             // for RecoverAsync.
             var ids = In(tx => pending.Select(p => PendingApplications.Add(tx, _scope,
-                itemId, p.Field, p.MpEnc, p.ExpectedEnc, _now(), itemKey, p.ServerEnc,
+                itemId, p.Field, p.PreimageEnc, p.ExpectedEnc, _now(), itemKey, p.MpEnc,
                 want.TargetKey, p.Summary, p.Summary)).ToList());
             // The row ids go with the change so the host can acknowledge each one.
             change.Applications = ids;
@@ -753,7 +753,7 @@ namespace IxviTix.Sync.Engine {
                         mp == "1", expected == "1"), created,targetKey); break;
                 case "rating":
                     Baselines.PutIfNotNewer(tx, _scope, itemKey, field, new FieldBaseline<double?>(
-                        D(mp), D(expected)), created,targetKey); break;
+                        ParseRating(mp), ParseRating(expected)), created,targetKey); break;
                 case "played":
                     Baselines.PutIfNotNewer(tx, _scope, itemKey, "watched", new FieldBaseline<bool>(
                         mp == "1", expected == "1"), created,targetKey);
@@ -819,9 +819,9 @@ namespace IxviTix.Sync.Engine {
         private static string Encode(ServerUserData d, string field) {
             switch (field) {
                 case "favorite": return Flag(d.IsFavorite);
-                case "rating": return R(d.Rating);
+                case "rating": return RatingText(d.Rating);
                 case "played": return Flag(d.Played);
-                case "position": return T(d.PlaybackPositionTicks);
+                case "position": return TicksText(d.PlaybackPositionTicks);
                 default: return null;
             }
         }
@@ -914,9 +914,9 @@ namespace IxviTix.Sync.Engine {
         private static string Flag(bool v) => v ? "1" : "0";
 
         /// <summary>A round-trip rendering, or null for an unset value.</summary>
-        private static string R(double? v) => v == null ? null
+        private static string RatingText(double? v) => v == null ? null
             : v.Value.ToString("R", CultureInfo.InvariantCulture);
-        private static double? D(string v) => v == null ? (double?)null
+        private static double? ParseRating(string v) => v == null ? (double?)null
             : double.Parse(v, CultureInfo.InvariantCulture);
 
         private static DateTimeOffset? Min(DateTimeOffset? a, DateTimeOffset? b) {
@@ -947,8 +947,8 @@ namespace IxviTix.Sync.Engine {
             public bool? Favorite;
             public bool RatingApplies;
             public double? Rating;
-            public (bool, int, DateTimeOffset?) Watched;
-            public (long Ticks, DateTimeOffset At)? Point;
+            public (bool Watched, int Count, DateTimeOffset? Last) Watched;
+            public (long PositionMs, DateTimeOffset At)? Point;
             public long Title;
             public long? Episode;
             /// <summary>

@@ -13,7 +13,7 @@ namespace IxviTix.Sync.Engine;
 
 internal static class TargetIdentity
 {
-    internal static IEnumerable<(string, string)> Pairs(Core.ProviderIds ids)
+    internal static IEnumerable<(string Provider, string Value)> Pairs(Core.ProviderIds ids)
     {
         if (ids.Tmdb is { } tmdb)
             yield return ("tmdb", tmdb.ToString(CultureInfo.InvariantCulture));
@@ -44,7 +44,7 @@ internal static class TargetIdentity
         string type = kind == "movie" ? "movie" : "show";
         return Naming(tx, scope, media, kind).Where(item =>
             Pairs(item.Ids).All(p => {
-                IReadOnlyList<long> titles = Replica.TitlesBy(tx, scope, p.Item1, p.Item2, type);
+                IReadOnlyList<long> titles = Replica.TitlesBy(tx, scope, p.Provider, p.Value, type);
                 // An item is kept only when each of its ids is unknown to the replica or names
                 // this title alone; one id shared with another title drops it.
                 return titles.Count == 0 || (titles.Count == 1 && titles[0] == media);
@@ -70,9 +70,8 @@ internal static class TargetIdentity
         // their current ids no longer name the title.
         foreach ((string baselineKey, string baselineTarget, _, _) in Baselines.OfTitle(tx, scope, title, "watched"))
         {
-            string key = baselineKey;
             if (baselineTarget == targetKey)
-                foreach (string member in ItemKeys.Members(tx, scope, key))
+                foreach (string member in ItemKeys.Members(tx, scope, baselineKey))
                     copies.Add(member);
         }
         return copies;
@@ -82,7 +81,7 @@ internal static class TargetIdentity
         ISqlTransaction tx, Scope scope, Core.ProviderIds ids, long title)
     {
         List<IReadOnlyList<long>> matches = Pairs(ids).Select(
-            p => Replica.TitlesBy(tx, scope, p.Item1, p.Item2, "movie")).ToList();
+            p => Replica.TitlesBy(tx, scope, p.Provider, p.Value, "movie")).ToList();
         // An item without tmdb, imdb or tvdb ids gives no evidence either way.
         if (matches.Count == 0) return SameTarget.Unknown;
         if (matches.All(t => t.Count == 1 && t[0] == title)) return SameTarget.Yes;
@@ -129,10 +128,8 @@ internal static class UnwatchClassifier
         bool unproven = false;
         HashSet<string>? copies = null;
 
-        foreach ((string watchedItem, string? watchedKey) in Actions.WatchesAfter(tx, scope, unplayed.Seq, unplayed.Id))
+        foreach ((string played, string? toKey) in Actions.WatchesAfter(tx, scope, unplayed.Seq, unplayed.Id))
         {
-            string played = watchedItem;
-            string? toKey = watchedKey;
             // A later watch of the same item, or of anything mapped to the same target, overrides
             // the unwatch.
             if (played == unplayed.ItemId || toKey == targetKey) return UnwatchStanding.Obsolete;
@@ -392,8 +389,8 @@ public sealed class UserSync
             ? _now() : _capabilitiesAt + CapabilitiesInterval;
         // The capability check goes through the shared pacer, so the runner cannot expect it
         // before the pacer allows a request.
-        DateTimeOffset pacer = parts.Pacer.NotBefore(RequestClass.Request);
-        if (pacer > notBefore) notBefore = pacer;
+        DateTimeOffset pacerNotBefore = parts.Pacer.NotBefore(RequestClass.Request);
+        if (pacerNotBefore > notBefore) notBefore = pacerNotBefore;
         // The returned time is never less than a minute away.
         DateTimeOffset retry = _now() + CapabilitiesRetry;
         return new ServiceAvailability(_writesAvailable, _scrobbleAvailable,
