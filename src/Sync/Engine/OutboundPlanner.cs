@@ -464,7 +464,7 @@ namespace IxviTix.Sync.Engine
         internal bool Superseded(ActionRecord a) => a.Lost ||
             (a.ObsTick != 0 && a.ObsTick != In(tx => ObservedFields.TickOf(tx, _scope.ServerUser, a.ItemId, a.Kind)));
 
-        /// <summary>The encoded value an action writes: the export baseline's format (EMBY-RATING-CHANGE.md §6.1).</summary>
+        /// <summary>The encoded value an action writes: the export baseline's format.</summary>
         internal static string? Encoded(ActionRecord a)
         {
             var v = Payload(a).GetProperty("value");

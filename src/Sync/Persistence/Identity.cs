@@ -7,11 +7,10 @@ using IxviTix.Sync.Core;
 namespace IxviTix.Sync.Persistence
 {
     // The identity caches and the episode index. Method calls and JSON arrays are outside the key contract, under the ban on
-    // key-relevant indexes (PLAN 13.9). TMDB ids are kept as text, because no format bounds them (principle, see `key`).
+    // key-relevant indexes. TMDB ids are kept as text, because no format bounds them (principle, see `key`).
     public static class Identity
     {
-        // A found title is revalidated once a day at most; one that does not resolve, after an hour, because coverage changes
-        // (PLAN 8.3).
+        // A found title is revalidated once a day at most; one that does not resolve, after an hour, because coverage changes.
         public static readonly TimeSpan KnownFor = TimeSpan.FromHours(24);
         public static readonly TimeSpan UnknownFor = TimeSpan.FromHours(1);
 
@@ -44,11 +43,11 @@ namespace IxviTix.Sync.Persistence
         }
 
         // The cache is keyed by what the ref names and by what it is, never by the ref alone: the reference namespace is
-        // IxviTix's own (PLAN 8.2), so an id named in a movie is not thereby an id of a show, and the same reference
+        // IxviTix's own, so an id named in a movie is not thereby an id of a show, and the same reference
         // could otherwise answer for both.
         private static string Key(string mediaType, string reference) => mediaType + " " + reference;
 
-        // The index of one show's episodes, replaced as a whole, never merged with an older one (PLAN 7.4).
+        // The index of one show's episodes, replaced as a whole, never merged with an older one.
         public static void PutIndex(ISqlTransaction tx, long showMpId, IReadOnlyList<MpEpisode> episodes, string? stamp, DateTimeOffset builtAt)
         {
             // Deleting first makes the index a replacement: an episode missing from the new list
@@ -73,7 +72,7 @@ namespace IxviTix.Sync.Persistence
         public static void InvalidateIndex(ISqlTransaction tx, long showMpId) =>
             tx.Execute("UPDATE index_state SET complete = 0 WHERE show_mp_id = $1", showMpId);
 
-        // Invalidates a recorded index only if it carries a stamp other than the one given (PLAN 7.4): an episode the source
+        // Invalidates a recorded index only if it carries a stamp other than the one given: an episode the source
         // scheme matched to no remote item reports the recorded index stale, but where the stamp still covers the show, the
         // stamp keeps authority and the rereading build will not rebuild over the same stamp; the index is dropped instead of
         // being left unprovable for a day.
@@ -82,8 +81,8 @@ namespace IxviTix.Sync.Persistence
                 "UPDATE index_state SET complete = 0 WHERE show_mp_id = $1 AND complete = 1 AND (stamp IS NULL OR stamp <> $2)",
                 showMpId, stamp) == 1;
 
-        // Null when there is no index, when it is incomplete or older than a day, or when its stamp differs from the one given
-        // (PLAN 7.4); the compare touches rows of the show being found only.
+        // Null when there is no index, when it is incomplete or older than a day, or when its stamp differs from the one given;
+        // the compare touches rows of the show being found only.
         public static IReadOnlyList<MpEpisode>? Index(ISqlTransaction tx, long showMpId, DateTimeOffset now, string? stamp = null,
             TimeSpan? maxAge = null)
         {
@@ -106,7 +105,7 @@ namespace IxviTix.Sync.Persistence
         }
 
         // An index older than this is fetched again before a witness is accepted against it: a cached season stays fresh for a
-        // day, so a try that gets past source resolution into the catalogue still has an answer cheaply (PLAN 7.4).
+        // day, so a try that gets past source resolution into the catalogue still has an answer cheaply.
         public static readonly TimeSpan IndexFor = TimeSpan.FromHours(24);
 
         // A show's constant work. A traversal keeps its epoch and its rows between passes of the idle run.
@@ -125,7 +124,7 @@ namespace IxviTix.Sync.Persistence
             return now - at < TraversalFor ? (rows[0].Long(0)!.Value, rows[0].Text(1), at) : null;
         }
 
-        // Saves one page of a traversal, whose rows and position go together or not at all (PLAN 7.4.1).
+        // Saves one page of a traversal, whose rows and position go together or not at all.
         public static void SaveTraversalPage(ISqlTransaction tx, Scope s, long show, long epoch, string? cursor, DateTimeOffset startedAt,
             IReadOnlyList<MpEpisode> episodes)
         {
@@ -181,7 +180,7 @@ namespace IxviTix.Sync.Persistence
         public int? NumberEnd { get; set; }
     }
 
-    // The queryable directory of a source's server items (PLAN 7.1, M3.1.1). Rows are replaced as a whole, never merged: the
+    // The queryable directory of a source's server items. Rows are replaced as a whole, never merged: the
     // provider fields and the structure of one item do not belong together with the recording of another. Ids are kept as text,
     // since no format bounds them (principle, see `key`), while an episode's fields decide which command applies and have to
     // compare as numbers. Maintained from source events, added only (ItemAdded), and from scans handling as authoritative;
@@ -195,12 +194,12 @@ namespace IxviTix.Sync.Persistence
             "INSERT INTO server_items (item_id, kind, tmdb, tvdb, imdb, series_item, series_tmdb, series_tvdb, series_imdb, season, number, number_end, last_seen)\n                VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10, $11, $12, $13)\n                ON CONFLICT (item_id) DO UPDATE SET kind = excluded.kind, tmdb = excluded.tmdb, tvdb = excluded.tvdb, imdb = excluded.imdb,\n                    series_item = excluded.series_item, series_tmdb = excluded.series_tmdb, series_tvdb = excluded.series_tvdb,\n                    series_imdb = excluded.series_imdb, season = excluded.season, number = excluded.number, number_end = excluded.number_end,\n                    last_seen = excluded.last_seen",
             r.ItemId, r.Kind,
             Id(r.Ids.Tmdb), Id(r.Ids.Tvdb), r.Ids.Imdb, r.SeriesItemId, Id(r.SeriesIds.Tmdb), Id(r.SeriesIds.Tvdb), r.SeriesIds.Imdb,
-            r.Season is { } season ? (long)season : (long?)null,
-            r.Number is { } number ? (long)number : (long?)null, r.NumberEnd is { } numberEnd ? (long)numberEnd : (long?)null,
+            (long?)r.Season,
+            (long?)r.Number, (long?)r.NumberEnd,
             Time.ToMs(seen));
 
         // Whether the item was recorded before, read inside the same transaction as the write it travels with, for the events
-        // that ask, so that an item another server already put does not read as one that just appeared here (PLAN 7.4).
+        // that ask, so that an item another server already put does not read as one that just appeared here.
         public static bool PutIsNew(ISqlTransaction tx, ServerItemRecord r, DateTimeOffset seen)
         {
             // Reading before the write, in the same transaction, is what makes the answer refer to
@@ -230,7 +229,7 @@ namespace IxviTix.Sync.Persistence
             return result;
         }
 
-        // The episode items of a series the source knows (PLAN 8.1, M3.1.3): regular episodes only, mirroring the source scheme's
+        // The episode items of a series the source knows: regular episodes only, mirroring the source scheme's
         // own filter, in a fixed order. Display names and locations stay out of the table.
         public static IReadOnlyList<ServerItemRecord> EpisodesOf(ISqlTransaction tx, string seriesItemId)
         {
@@ -240,8 +239,8 @@ namespace IxviTix.Sync.Persistence
             return result;
         }
 
-        // Drops the items a full enumeration did not see from the time it began on, and only once it has run through completely
-        // (PLAN 7.1): a failed or partial enumeration proves nothing about the absence it found, so removal is per item by time,
+        // Drops the items a full enumeration did not see from the time it began on, and only once it has run through completely:
+        // a failed or partial enumeration proves nothing about the absence it found, so removal is per item by time,
         // never a wipe of the directory. Returns the rows removed.
         public static int ForgetUnseenSince(ISqlTransaction tx, DateTimeOffset enumerationStarted) =>
             tx.Execute("DELETE FROM server_items WHERE last_seen < $1", Time.ToMs(enumerationStarted));

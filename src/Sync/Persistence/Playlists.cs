@@ -24,7 +24,7 @@ namespace IxviTix.Sync.Persistence
     // The single managed playlist per server user, with its maintenance state. Integer metadata: a change to the entire playlist is
     // a membership change every device deals with individually, so there is nothing shared to conflict.
     //
-    // The existing playlist is never adopted. Once the id is known an id push writes it (PLAN 7.3.3), and while the id could be
+    // The existing playlist is never adopted. Once the id is known an id push writes it, and while the id could be
     // reserved without naming one the account record could be reverted from that id; so the identifier never leaves the
     // reservation, and no operation matches one against a playlist's contents. What is left is a leftover of IxviTix's
     // own service state: this id, and, once contents have been written, those entries and nothing else (a playlist the server
@@ -99,7 +99,7 @@ namespace IxviTix.Sync.Persistence
     public static class PlayEvidence
     {
         // A stored play on a session with no owner evidence is keyless, so no Sync user read it, but it still carries a tick and
-        // a read past the last action does not see it (PLAN 6.3.1).
+        // a read past the last action does not see it.
         public const long NoAccount = 0;
 
         /// <summary>
@@ -111,12 +111,12 @@ namespace IxviTix.Sync.Persistence
             serverUser, sessionId, account, itemId, Time.ToMs(now));
 
         // A stop with no start set is recorded anyway, consumed and without owner evidence, so that any start that arrives after
-        // it, on the push that delivered it or a later one, finds it consumed and is not stored (PLAN 6.3.3).
+        // it, on the push that delivered it or a later one, finds it consumed and is not stored.
         public static bool Close(ISqlTransaction tx, string serverUser, string sessionId, string itemId, DateTimeOffset now) => tx.Execute(
             "INSERT INTO play_evidence (server_user, session_id, account, item_id, started_at, evidence_tick) VALUES ($1, $2, $3, $4, $5, 0)\n                ON CONFLICT (server_user, session_id) DO NOTHING",
             serverUser, sessionId, NoAccount, itemId, Time.ToMs(now)) == 1;
 
-        // The result of consuming a stop (PLAN 6.3.3).
+        // The result of consuming a stop.
         public static StopEvidence Consume(ISqlTransaction tx, string serverUser, string sessionId, long? linkedAccount)
         {
             var row = tx.Query(
