@@ -34,13 +34,13 @@ namespace IxviTix.Sync.Persistence
             return targets;
         }
 
-        // exists distinguishes "uncovered" from "acknowledged absent value".
+        // Known distinguishes "uncovered" from "acknowledged absent value".
         public static (bool Known, string? Value) Get(ISqlTransaction tx, Scope s, string target, string field)
         {
             var rows = tx.Query("SELECT value FROM field_acks WHERE server_user = $1 AND account = $2 AND target = $3 AND field = $4", s.ServerUser, s.Account, target, field);
             // A row with a null value gives (true, null), which differs from (false, null) for a
             // missing row.
-            return rows.Count == 0 ? (false, (string?)null) : ((bool, string?))(true, rows[0].Text(0));
+            return rows.Count == 0 ? (false, null) : (true, rows[0].Text(0));
         }
     }
 }

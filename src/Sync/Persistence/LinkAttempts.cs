@@ -169,7 +169,7 @@ namespace IxviTix.Sync.Persistence
                 Account = r.Long(3),
                 Family = r.Long(4),
                 AccessToken = r.Text(5),
-                AccessExpiresAt = r.Long(6) is long eo ? (DateTimeOffset?)Time.FromMs(eo) : null,
+                AccessExpiresAt = r.Long(6) is long expiresMs ? Time.FromMs(expiresMs) : null,
                 RefreshToken = r.Text(7),
                 Scope = r.Text(8),
                 Username = r.Text(9),

@@ -15,7 +15,7 @@ namespace IxviTix.Sync.Persistence
             var rows = tx.Query("SELECT observed_at FROM observed_fields WHERE server_user = $1 AND item_id = $2 AND field = $3",
                 serverUser, itemId, field);
             // No row yields null, so callers can tell "never observed" from any stored time.
-            return rows.Count == 0 ? null : (DateTimeOffset?)Time.FromMs(rows[0].Long(0)!.Value);
+            return rows.Count == 0 ? null : Time.FromMs(rows[0].Long(0)!.Value);
         }
 
         /// <returns>(exists, value, provenance)</returns>
@@ -28,7 +28,7 @@ namespace IxviTix.Sync.Persistence
             // Enum.Parse throw.
             return rows.Count == 0
                 ? (false, null, null)
-                : (true, rows[0].Text(0), (PlayedProvenance?)(PlayedProvenance)Enum.Parse(typeof(PlayedProvenance), rows[0].Text(1)!));
+                : (true, rows[0].Text(0), (PlayedProvenance?)Enum.Parse(typeof(PlayedProvenance), rows[0].Text(1)!));
         }
 
         // IfAbsent: a baseline observation never replaces an event observation.
@@ -61,7 +61,7 @@ namespace IxviTix.Sync.Persistence
                     change_tick = CASE WHEN $10 = 1 THEN excluded.change_tick ELSE observed_fields.change_tick END,
                     change_value = CASE WHEN $10 = 1 THEN excluded.change_value ELSE observed_fields.change_value END",
                 serverUser, itemId, field, value, provenance.ToString(), Time.ToMs(at), t, change ? t : 0L,
-                change ? value : (object)null!, change ? 1L : 0L);
+                change ? value : null, change ? 1L : 0L);
             return t;
         }
 

@@ -113,7 +113,7 @@ public static class Outbox
                 // stands.
                 tx.Execute("""
                     UPDATE actions SET state = $4, updated_at = $5 WHERE id = $1 AND server_user = $2 AND account = $3 AND state = $6
-                    """, actionId, s.ServerUser, s.Account, "dropped", Time.ToMs(now), "frozen");
+                    """, actionId, s.ServerUser, s.Account, Actions.Dropped, Time.ToMs(now), Actions.Frozen);
             }
             else
             {
@@ -123,7 +123,7 @@ public static class Outbox
                     id.ToString("N"), actionId);
                 tx.Execute("""
                     UPDATE actions SET state = $4, updated_at = $5 WHERE id = $1 AND server_user = $2 AND account = $3 AND state = $6
-                    """, actionId, s.ServerUser, s.Account, Pending, Time.ToMs(now), "frozen");
+                    """, actionId, s.ServerUser, s.Account, Actions.Pending, Time.ToMs(now), Actions.Frozen);
                 moved.Add(actionId);
             }
         }
@@ -308,7 +308,7 @@ public static class Snapshots
         if (rows.Count == 0) return null;
         // Both columns are read as non-null; the insert always stores serialized JSON here, even
         // for a null value.
-        return new FieldBaseline<T>(JsonSerializer.Deserialize<T>(rows[0].Text(0)!), JsonSerializer.Deserialize<T>(rows[0].Text(1)!))!;
+        return new FieldBaseline<T>(JsonSerializer.Deserialize<T>(rows[0].Text(0)!), JsonSerializer.Deserialize<T>(rows[0].Text(1)!));
     }
 
     public static FieldBaseline<T> GetOrPut<T>(ISqlTransaction tx, Scope s, string itemKey, string field, FieldBaseline<T> first)
@@ -337,7 +337,7 @@ public static class Baselines
         // accepts whatever target is recorded.
         if (rows.Count == 0 || (targetKey != null && rows[0].Text(2) != null && rows[0].Text(2) != targetKey))
             return default;
-        return new FieldBaseline<T>(Decode<T>(rows[0].Text(0)), Decode<T>(rows[0].Text(1)))!;
+        return new FieldBaseline<T>(Decode<T>(rows[0].Text(0)), Decode<T>(rows[0].Text(1)));
     }
 
     /// <summary>Carries a replaced file's agreed baselines to its successor, newest wins: a

@@ -102,15 +102,15 @@ namespace IxviTix.Sync.Persistence
             {
                 if (change.Entity != "title") continue;
                 // Title changes are expected to carry a MediaId; a null one throws.
-                long movieId = change.MediaId!.Value;
+                long mediaId = change.MediaId!.Value;
                 // The ids are rebuilt from scratch for each change, so a delete or a change
                 // without ids leaves the title with none.
                 tx.Execute("DELETE FROM title_ids WHERE server_user = $1 AND account = $2 AND replica = $3 AND media_id = $4",
-                    s.ServerUser, s.Account, intoGen, movieId);
+                    s.ServerUser, s.Account, intoGen, mediaId);
                 if (change.Op == "delete")
                 {
                     tx.Execute("DELETE FROM title_state WHERE server_user = $1 AND account = $2 AND replica = $3 AND entity_key = $4",
-                        s.ServerUser, s.Account, intoGen, TitleKey(movieId));
+                        s.ServerUser, s.Account, intoGen, TitleKey(mediaId));
                 }
                 else
                 {
@@ -120,7 +120,7 @@ namespace IxviTix.Sync.Persistence
                     VALUES ($1, $2, $3, $4, $5, $6, $7, $8)
                     ON CONFLICT (server_user, account, replica, entity_key) DO UPDATE SET media_id = excluded.media_id,
                         media_type = excluded.media_type, state = excluded.state, seq = excluded.seq",
-                        s.ServerUser, s.Account, intoGen, TitleKey(movieId), movieId, mediaType,
+                        s.ServerUser, s.Account, intoGen, TitleKey(mediaId), mediaId, mediaType,
                         System.Text.Encoding.UTF8.GetBytes(change.State.GetRawText()), change.Seq);
                     var ids = change.Media?.Ids;
                     if (ids != null && mediaType != null)
@@ -136,7 +136,7 @@ namespace IxviTix.Sync.Persistence
                             if (!string.IsNullOrEmpty(value) && (provider != "mp" || ids.Mp > 0))
                                 tx.Execute(
                                     "INSERT OR IGNORE INTO title_ids (server_user, account, replica, provider, value, media_type, media_id)\n                            VALUES ($1, $2, $3, $4, $5, $6, $7)",
-                                    s.ServerUser, s.Account, intoGen, provider, value, mediaType, movieId);
+                                    s.ServerUser, s.Account, intoGen, provider, value, mediaType, mediaId);
                     }
                 }
             }

@@ -15,7 +15,7 @@ public static class ApplyDirty
         // Marking again refreshes marked_at and makes the title due at once, undoing any deferral.
         tx.Execute(@"INSERT INTO apply_dirty (server_user, account, media_id, marked_at, due_at) VALUES ($1, $2, $3, $4, 0)
                 ON CONFLICT (server_user, account, media_id) DO UPDATE SET marked_at = excluded.marked_at, due_at = 0",
-            new object?[] { s.ServerUser, s.Account, mediaId, Time.ToMs(now) });
+            s.ServerUser, s.Account, mediaId, Time.ToMs(now));
     }
 
     public static IReadOnlyList<(long, DateTimeOffset)> Next(
@@ -25,7 +25,7 @@ public static class ApplyDirty
         // Oldest marks first, with media id breaking ties, so the order is stable between passes.
         foreach (SqlRow r in tx.Query(@"SELECT media_id, marked_at FROM apply_dirty WHERE server_user = $1 AND account = $2 AND due_at <= $3
                 ORDER BY marked_at, media_id LIMIT $4",
-            new object?[] { s.ServerUser, s.Account, Time.ToMs(now), (long)limit }))
+            s.ServerUser, s.Account, Time.ToMs(now), (long)limit))
             result.Add((r.Long(0)!.Value, Time.FromMs(r.Long(1)!.Value)));
         return result;
     }
@@ -40,7 +40,7 @@ public static class ApplyDirty
         // The marked_at guard stops a deferral computed from an old mark from pushing back a title
         // marked again since.
         tx.Execute(@"UPDATE apply_dirty SET due_at = $5 WHERE server_user = $1 AND account = $2 AND media_id = $3 AND marked_at <= $4",
-            new object?[] { s.ServerUser, s.Account, mediaId, Time.ToMs(markedAt), Time.ToMs(due) });
+            s.ServerUser, s.Account, mediaId, Time.ToMs(markedAt), Time.ToMs(due));
     }
 
     /// <summary>
@@ -51,7 +51,7 @@ public static class ApplyDirty
     {
         IReadOnlyList<SqlRow> rows = tx.Query(
             "SELECT MIN(due_at) FROM apply_dirty WHERE server_user = $1 AND account = $2",
-            new object?[] { s.ServerUser, s.Account });
+            s.ServerUser, s.Account);
         // MIN over no rows yields one NULL row, which means nothing is marked.
         if (rows.Count == 0 || rows[0].IsNull(0)) return null;
         DateTimeOffset due = Time.FromMs(rows[0].Long(0)!.Value);
@@ -68,7 +68,7 @@ public static class ApplyDirty
         // Only a mark no newer than the one processed is removed; a remark that came in meanwhile
         // survives for the next pass.
         return tx.Execute("DELETE FROM apply_dirty WHERE server_user = $1 AND account = $2 AND media_id = $3 AND marked_at <= $4",
-            new object?[] { s.ServerUser, s.Account, mediaId, Time.ToMs(markedAt) }) == 1;
+            s.ServerUser, s.Account, mediaId, Time.ToMs(markedAt)) == 1;
     }
 }
 
@@ -81,7 +81,7 @@ public static class ItemKeys
     {
         IReadOnlyList<SqlRow> rows = tx.Query(
             "SELECT key FROM item_keys WHERE server_user = $1 AND account = $2 AND item_id = $3",
-            new object?[] { s.ServerUser, s.Account, itemId });
+            s.ServerUser, s.Account, itemId);
         return rows.Count == 0 ? null : rows[0].Text(0);
     }
 
@@ -118,7 +118,7 @@ public static class ItemKeys
                 Baselines.Inherit(tx, s, previous, key, targetKey);
             tx.Execute(@"INSERT INTO item_keys (server_user, account, item_id, key) VALUES ($1, $2, $3, $4)
                     ON CONFLICT (server_user, account, item_id) DO UPDATE SET key = excluded.key",
-                new object?[] { s.ServerUser, s.Account, m, key });
+                s.ServerUser, s.Account, m, key);
         }
         return key;
     }
@@ -131,7 +131,7 @@ public static class ItemKeys
         var result = new List<string>();
         foreach (SqlRow r in tx.Query(
             "SELECT item_id FROM item_keys WHERE server_user = $1 AND account = $2 AND key = $3 ORDER BY item_id",
-            new object?[] { s.ServerUser, s.Account, key }))
+            s.ServerUser, s.Account, key))
             result.Add(r.Text(0)!);
         return result;
     }
@@ -142,7 +142,7 @@ public static class UserSettingsRows
     public static string? Get(ISqlTransaction tx, string serverUser)
     {
         IReadOnlyList<SqlRow> rows = tx.Query("SELECT json FROM user_settings WHERE server_user = $1",
-            new object?[] { serverUser });
+            serverUser);
         return rows.Count == 0 ? null : rows[0].Text(0);
     }
 
@@ -150,7 +150,7 @@ public static class UserSettingsRows
     {
         tx.Execute(@"INSERT INTO user_settings (server_user, json, updated_at) VALUES ($1, $2, $3)
                 ON CONFLICT (server_user) DO UPDATE SET json = excluded.json, updated_at = excluded.updated_at",
-            new object?[] { serverUser, json, Time.ToMs(now) });
+            serverUser, json, Time.ToMs(now));
     }
 }
 
@@ -160,7 +160,7 @@ public static class ApplySweep
     {
         IReadOnlyList<SqlRow> rows = tx.Query(
             "SELECT last_at FROM apply_sweep WHERE server_user = $1 AND account = $2",
-            new object?[] { s.ServerUser, s.Account });
+            s.ServerUser, s.Account);
         // No row means the apply sweep has never run for this scope.
         return rows.Count == 0 ? null : Time.FromMs(rows[0].Long(0)!.Value);
     }
@@ -169,6 +169,6 @@ public static class ApplySweep
     {
         tx.Execute(@"INSERT INTO apply_sweep (server_user, account, last_at) VALUES ($1, $2, $3)
                 ON CONFLICT (server_user, account) DO UPDATE SET last_at = excluded.last_at",
-            new object?[] { s.ServerUser, s.Account, Time.ToMs(now) });
+            s.ServerUser, s.Account, Time.ToMs(now));
     }
 }
