@@ -13,9 +13,9 @@ public sealed class Pacer
     private readonly object _gate = new();
     private long? _itemsBalance;
     private int? _fullReadsBalance;
-    private DateTimeOffset _requests = DateTimeOffset.MinValue;
-    private DateTimeOffset _fullReads = DateTimeOffset.MinValue;
-    private DateTimeOffset _items = DateTimeOffset.MinValue;
+    private DateTimeOffset _requestsNotBefore = DateTimeOffset.MinValue;
+    private DateTimeOffset _fullReadsNotBefore = DateTimeOffset.MinValue;
+    private DateTimeOffset _itemsNotBefore = DateTimeOffset.MinValue;
     private DateTimeOffset _itemsBalanceExpires = DateTimeOffset.MinValue;
     private DateTimeOffset _fullReadsBalanceExpires = DateTimeOffset.MinValue;
 
@@ -75,9 +75,9 @@ public sealed class Pacer
     {
         lock (_gate)
         {
-            DateTimeOffset earliest = _requests;
-            if (cls == RequestClass.FullRead && _fullReads > earliest) earliest = _fullReads;
-            if (cls == RequestClass.Write && _items > earliest) earliest = _items;
+            DateTimeOffset earliest = _requestsNotBefore;
+            if (cls == RequestClass.FullRead && _fullReadsNotBefore > earliest) earliest = _fullReadsNotBefore;
+            if (cls == RequestClass.Write && _itemsNotBefore > earliest) earliest = _itemsNotBefore;
             return earliest;
         }
     }
@@ -108,12 +108,12 @@ public sealed class Pacer
                 SetItems(itemsLeft, now);
                 // A balance of zero or below blocks writes until the next UTC midnight; Max never
                 // shortens an existing pause.
-                if (itemsLeft <= 0) _items = Max(_items, NextUtcDay(now));
+                if (itemsLeft <= 0) _itemsNotBefore = Max(_itemsNotBefore, NextUtcDay(now));
             }
             if (cls == RequestClass.FullRead && headers.FullReadsRemaining is int readsLeft)
             {
                 SetFullReads(readsLeft, now);
-                if (readsLeft <= 0) _fullReads = Max(_fullReads, NextUtcDay(now));
+                if (readsLeft <= 0) _fullReadsNotBefore = Max(_fullReadsNotBefore, NextUtcDay(now));
             }
 
             // A quota refusal is handled here and returns early, so it never also sets the short
@@ -123,7 +123,7 @@ public sealed class Pacer
                 if (headers.Policy == "full_reads")
                 {
                     SetFullReads(0, now);
-                    _fullReads = Max(_fullReads, NextUtcDay(now));
+                    _fullReadsNotBefore = Max(_fullReadsNotBefore, NextUtcDay(now));
                 }
                 else if (cls == RequestClass.Write)
                 {
@@ -136,7 +136,7 @@ public sealed class Pacer
                     else
                     {
                         SetItems(0, now);
-                        _items = Max(_items, NextUtcDay(now));
+                        _itemsNotBefore = Max(_itemsNotBefore, NextUtcDay(now));
                     }
                 }
                 return;
@@ -160,7 +160,7 @@ public sealed class Pacer
                 // The jitter adds 0 to 25%: a 10 s wait becomes 10 to 12.5 s, spreading retries
                 // apart.
                 TimeSpan jittered = TimeSpan.FromMilliseconds(delay.TotalMilliseconds * (1 + 0.25 * _random()));
-                _requests = Max(_requests, now + jittered);
+                _requestsNotBefore = Max(_requestsNotBefore, now + jittered);
             }
         }
     }

@@ -60,7 +60,7 @@ public sealed class FieldDecision<T>
 /// change on EACH side since the baseline is a conflict — MP wins, the server
 /// change is discarded, and the baseline is set to the outcome so the discard
 /// doesn't repeat on the next cycle.</summary>
-public static partial class FieldReconciler
+public static class FieldReconciler
 {
     /// <param name="baseline">The agreed pair, or unknown (first sight — e.g.
     /// existing deployments, ADR-016).</param>

@@ -113,8 +113,8 @@ public sealed class Intake
         // whoever is linked when the stop finally arrives. A stop whose recorded owner is zero
         // still proceeds; ownerless work keeps the current account.
         var evidenceOwner = PlayEvidence.OwnerOf(t, e.UserId, e.PlaySessionId) ?? Plays.OwnerOf(t, e.UserId, e.PlaySessionId);
-        var forgedStale = evidenceOwner == 0 && e.Kind == PlaybackEventKind.Stopped;
-        if (evidenceOwner is not null && evidenceOwner != record.Account && !forgedStale)
+        var ownerlessStop = evidenceOwner == PlayEvidence.NoAccount && e.Kind == PlaybackEventKind.Stopped;
+        if (evidenceOwner is not null && evidenceOwner != record.Account && !ownerlessStop)
         {
             t.Commit();
             return;
@@ -177,8 +177,8 @@ public sealed class Intake
         {
             // The consumed evidence is attributed to the linked account; a user with no linked
             // account cannot be attributed.
-            var open = SqlConnectionStore.Load(tx, e.UserId);
-            long? account = open is not null && open.State != ConnectionState.Unlinked ? open.Account : null;
+            var connection = SqlConnectionStore.Load(tx, e.UserId);
+            long? account = connection is not null && connection.State != ConnectionState.Unlinked ? connection.Account : null;
             // When Consume returns Evidence, account is non-null, because evidence can only be
             // attributed to a linked account.
             if (PlayEvidence.Consume(tx, e.UserId, e.PlaySessionId, account) == StopEvidence.Evidence)
@@ -228,7 +228,7 @@ public sealed class Intake
             // Every covered episode must be present and carry a provider identity; otherwise a
             // completion could be applied to the wrong episode.
             if (covered is null || covered.Count != expected
-                || covered.Any(c => c is null || (c!.Tvdb is null && c.Tmdb is null)))
+                || covered.Any(c => c is null || (c.Tvdb is null && c.Tmdb is null)))
             {
                 Conflicts.Add(tx, scope, e.ItemId, "unsupported_multi_episode",
                     Json(new Dictionary<string, object?> { ["v"] = 1, ["session"] = e.PlaySessionId, ["covered"] = covered?.Count ?? 0, ["expected"] = expected }), e.At);
@@ -332,7 +332,7 @@ public sealed class Intake
         var likes = d.Likes is { } liked ? Flag(liked) : null;
         // A rating save whose like value differs from the observed one re-observes the rating.
         bool reobserveLike = e.Reason == SaveReason.UpdateUserRating
-            && !string.Equals(ObservedFields.Get(tx, e.UserId, e.ItemId, "likes").Item2, likes, StringComparison.Ordinal);
+            && !string.Equals(ObservedFields.Get(tx, e.UserId, e.ItemId, "likes").Value, likes, StringComparison.Ordinal);
 
         Field(tx, scope, e, "rating", d.Rating?.ToString("R", CultureInfo.InvariantCulture), blocked, (_, _) =>
             e.Reason == SaveReason.UpdateUserData && d.Rating is not null
@@ -490,7 +490,7 @@ public sealed class Intake
         }
 
         // Mark every replica title of the same owner that this item can serve for re-application.
-        string table = item.Kind == ServerItemKind.Movie ? "movie" : "show";
+        string mediaType = item.Kind == ServerItemKind.Movie ? "movie" : "show";
         // Episodes are matched through their series identity against "show" titles.
         ProviderIds ids = item.Kind == ServerItemKind.Episode ? item.SeriesIds : item.Ids;
         foreach (var (provider, value) in new[]
@@ -504,9 +504,9 @@ public sealed class Intake
             {
                 continue;
             }
-            foreach (long sno in Replica.TitlesBy(tx, scope, provider, value, table))
+            foreach (long mediaId in Replica.TitlesBy(tx, scope, provider, value, mediaType))
             {
-                ApplyDirty.Mark(tx, scope, sno, at);
+                ApplyDirty.Mark(tx, scope, mediaId, at);
             }
         }
         return true;

@@ -310,20 +310,20 @@ namespace IxviTix.Sync.Engine
             // answer stops at once.
             for (var i = 0; i <= LostAnswerRetries; i++)
             {
-                var me = (await this._transport.SendAsync(HttpMethod.Get, "v1/me", accessToken, null, null, ct: ct)
-                    .ConfigureAwait(false));
-                if (me.Kind == AnswerKind.Ok)
+                var answer = await this._transport.SendAsync(HttpMethod.Get, "v1/me", accessToken, null, null, ct: ct)
+                    .ConfigureAwait(false);
+                if (answer.Kind == AnswerKind.Ok)
                 {
                     Me? parsed;
-                    try { parsed = me.Json<Me>(); }
+                    try { parsed = answer.Json<Me>(); }
                     catch (JsonException) { parsed = null; }
                     // An answer that does not say who it is, is the same as one
                     // that did not arrive.
                     return parsed is { Id: not null } ? parsed : null;
                 }
-                if (me.Kind != AnswerKind.LostAnswer && me.Kind != AnswerKind.Retryable) return null;
+                if (answer.Kind != AnswerKind.LostAnswer && answer.Kind != AnswerKind.Retryable) return null;
                 // The platform's Retry-After is used when present, otherwise a fixed 5 seconds.
-                await this._delay(me.Headers.RetryAfter ?? TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
+                await this._delay(answer.Headers.RetryAfter ?? TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
             }
             return null;
         }
@@ -580,8 +580,8 @@ namespace IxviTix.Sync.Engine
         public async Task<DateTimeOffset?> WorkReleasesAsync(string serverUser, CancellationToken ct)
         {
             DateTimeOffset? nextDue = null;
-            var due = this.In(tx => ReleaseObligations.Of(tx, serverUser));
-            foreach (var o in due)
+            var obligations = this.In(tx => ReleaseObligations.Of(tx, serverUser));
+            foreach (var o in obligations)
             {
                 // An obligation not yet due only feeds the next due time.
                 if (o.NextAt > this._now()) { nextDue = Min(nextDue, o.NextAt); continue; }
@@ -605,15 +605,15 @@ namespace IxviTix.Sync.Engine
 
                 // Revokes the refresh token when there is one, otherwise the access token. With
                 // neither, the obligation simply completes.
-                var refresh = !string.IsNullOrEmpty(o.RefreshToken) ? o.RefreshToken : o.AccessToken;
-                if (!string.IsNullOrEmpty(refresh))
+                var token = !string.IsNullOrEmpty(o.RefreshToken) ? o.RefreshToken : o.AccessToken;
+                if (!string.IsNullOrEmpty(token))
                 {
                     // A non-OK answer keeps the obligation retrying.
                     var revoke = await this._transport.PostFormAsync(
                         "oauth/revoke",
                         new[]
                         {
-                            new KeyValuePair<string, string>("token", refresh),
+                            new KeyValuePair<string, string>("token", token),
                             new KeyValuePair<string, string>("client_id", this._options().ClientId)
                         },
                         ct).ConfigureAwait(false);

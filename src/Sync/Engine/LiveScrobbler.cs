@@ -176,7 +176,7 @@ namespace IxviTix.Sync.Engine
                 ["occurredAt"] = e.At.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                 ["playerId"] = _playerId,
                 ["sessionId"] = e.PlaySessionId,
-                ["target"] = target.EpisodeRef != null ? (object)new Dictionary<string, object> { ["showRef"] = target.Ref, ["episodeRef"] = target.EpisodeRef } : new Dictionary<string, object> { ["movieRef"] = target.Ref }
+                ["target"] = target.EpisodeRef != null ? new Dictionary<string, object> { ["showRef"] = target.Ref, ["episodeRef"] = target.EpisodeRef } : new Dictionary<string, object> { ["movieRef"] = target.Ref }
             };
             ScrobbleTiming.Write(body, e.PositionMs, e.DurationMs);
             return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body));

@@ -201,12 +201,11 @@ namespace IxviTix.Sync.Engine
         private async Task<bool> RevalidateAsync(
             GateHold hold, Api.LinkBinding link, OutboxEntry entry, CancellationToken ct)
         {
-            DateTimeOffset? wait;
             var shows = new List<long>();
             var local = In(tx => Revalidated(tx, entry, _resolver == null ? null : shows));
             if (local != Verdict.NeedsIndex) return local == Verdict.Ready;
 
-            wait = null;
+            DateTimeOffset? wait = null;
             foreach (var id in shows)
             {
                 var (index, resolution) = await _resolver.IndexForAsync(hold, link, id, ct).ConfigureAwait(false);
@@ -255,8 +254,8 @@ namespace IxviTix.Sync.Engine
                 {
                     anyUnresolved = true;
                     unresolved.Add(x.Action);
-                    if (x.Action.TargetKey != null && TryParseKey(x.Action.TargetKey, out var t, out var s)
-                        && s != null && Identity.Index(tx, t, _now(), null, Identity.IndexFor) == null && !needs.Contains(t)) needs.Add(t);
+                    if (x.Action.TargetKey != null && TryParseKey(x.Action.TargetKey, out var t, out var episode)
+                        && episode != null && Identity.Index(tx, t, _now(), null, Identity.IndexFor) == null && !needs.Contains(t)) needs.Add(t);
                 }
             }
 
@@ -550,9 +549,9 @@ namespace IxviTix.Sync.Engine
         {
             foreach (var play in Plays.InState(tx, _scope, CompletionState.Reconciling, 50))
             {
-                // ToReconcile records this reconcile marker. While the marker's first value is
-                // true, the play is skipped.
-                if (FieldAcks.Get(tx, _scope, "play:" + play.Id, "reconcile").Item1) continue;
+                // ToReconcile records this reconcile marker. While the marker is known, the play
+                // is skipped.
+                if (FieldAcks.Get(tx, _scope, "play:" + play.Id, "reconcile").Known) continue;
                 // A play with no request has no items to look up, so it goes straight to review.
                 if (play.RequestId is null)
                 {
@@ -598,12 +597,12 @@ namespace IxviTix.Sync.Engine
             // Example: "mp:12/ep:34" gives title 12 and episode 34, and "mp:12" gives title 12
             // with no episode. NumberStyles.None rejects signs, spaces and separators, and more
             // than two segments fails.
-            var a = key.Split('/');
-            if (!a[0].StartsWith("mp:", StringComparison.Ordinal) ||
-                !long.TryParse(a[0].Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out title)) return false;
-            if (a.Length == 1) return true;
-            if (a.Length != 2 || !a[1].StartsWith("ep:", StringComparison.Ordinal) ||
-                !long.TryParse(a[1].Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out var e)) return false;
+            var parts = key.Split('/');
+            if (!parts[0].StartsWith("mp:", StringComparison.Ordinal) ||
+                !long.TryParse(parts[0].Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out title)) return false;
+            if (parts.Length == 1) return true;
+            if (parts.Length != 2 || !parts[1].StartsWith("ep:", StringComparison.Ordinal) ||
+                !long.TryParse(parts[1].Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out var e)) return false;
             episode = e;
             return true;
         }

@@ -66,7 +66,7 @@ namespace IxviTix.Sync.Engine
                 return Library is JsonElement library
                     && library.TryGetProperty("rating", out JsonElement value)
                     && value.ValueKind == JsonValueKind.Number
-                        ? (double?)value.GetDouble() : (double?)null;
+                        ? value.GetDouble() : null;
             }
         }
 
