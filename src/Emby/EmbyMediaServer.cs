@@ -140,7 +140,7 @@ internal sealed class EmbyMediaServer : IMediaServerHost {
         long? id = EmbyMapping.ParseId(itemId);
         var item = id.HasValue ? _library.GetItemById(id.Value) : null;
         return Task.FromResult(item != null ? EmbyMapping.Covered(item) :
-            (IReadOnlyList<ProviderIds>)Array.Empty<ProviderIds>());
+            Array.Empty<ProviderIds>());
     }
 
     // Version identity: this server's video items do not group their
@@ -149,7 +149,7 @@ internal sealed class EmbyMediaServer : IMediaServerHost {
         CancellationToken ct) => Task.FromResult<IReadOnlyList<string>>(
             new[] { itemId });
 
-    // ========== P-8 protection ==========
+    // ========== protection ==========
 
     // The two readings close a seek-before-checkpoint race by rereading the
     // album after this verdict, so it must be a pure in-memory read — no
@@ -168,17 +168,17 @@ internal sealed class EmbyMediaServer : IMediaServerHost {
         }
         long user = id.Value;
         try {
-            var plays = _sessions.Sessions.Where(s => s.ContainsUser(user))
+            var sessions = _sessions.Sessions.Where(s => s.ContainsUser(user))
                 .ToList();
             // Any authoritative report of the session playing right now.
-            if (plays.Any(s => s.NowPlayingItem != null)) {
+            if (sessions.Any(s => s.NowPlayingItem != null)) {
                 return true;
             }
             // The loop does not stop at the first live play, so every play that no session still
             // knows is pruned in the same pass.
             bool active = false;
             foreach (string play in _plays.Of(user)) {
-                if (plays.Any(s => s.GetPlaySessionInfo(play) != null)) {
+                if (sessions.Any(s => s.GetPlaySessionInfo(play) != null)) {
                     active = true;
                 } else {
                     // The session's end is authoritative.
@@ -229,7 +229,7 @@ internal sealed class EmbyMediaServer : IMediaServerHost {
             return Task.FromResult(false);
         }
         EmbyMapping.Apply(data, change);
-        // P-108: Emby's reaction to its own row write is to push a tagged
+        // Emby's reaction to its own row write is to push a tagged
         // wire 3 / 4 / 12 to the user it just wrote for, with no mode
         // input — the server cannot tell which store a sync mirrors into,
         // so filtering it at the sidecar loses a human's confirmed local
@@ -335,11 +335,11 @@ internal sealed class EmbyMediaServer : IMediaServerHost {
         // state change. This is the last point before the list becomes this client's.
         if (!mayWrite()) {
             // The named list exists, empty and untagged: never a list this
-            // client built, so its own cleanup leaves it alone — and P-6
+            // client built, so its own cleanup leaves it alone — and the caller
             // must hear that its own withholding happened. Swallowing this
             // throw would tell the caller the list was returned.
             throw new InvalidOperationException(
-                "P-6 withheld the tagging of a created playlist");
+                "the tagging of a created playlist was withheld");
         }
         // The owner token is written last, so a list only ever carries the key after it has been
         // created and read back.
