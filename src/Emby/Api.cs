@@ -51,7 +51,7 @@ namespace IxviTix.Emby
         /// Nullable so a request can leave the ratings direction unset instead of forcing it on or
         /// off.
         /// </summary>
-        public System.Boolean? RatingsToServer { get; set; }
+        public bool? RatingsToServer { get; set; }
         public bool UnwatchToMp { get; set; }
         public bool ResumeToServer { get; set; }
         public bool ToWatch { get; set; }

@@ -17,22 +17,22 @@ static class OwnSaves
     /// AsyncLocal flows the scope into awaited continuations, so saves raised after an await inside
     /// Begin are still attributed.
     /// </summary>
-    private static readonly AsyncLocal<IReadOnlyList<Guid>?> Current_ = new();
+    private static readonly AsyncLocal<IReadOnlyList<Guid>?> Applications = new();
 
     // null outside any scope; inside, the applications of the innermost scope.
-    public static IReadOnlyList<Guid>? Current => Current_.Value;
+    public static IReadOnlyList<Guid>? Current => Applications.Value;
 
     public static IDisposable Begin(IReadOnlyList<Guid> applications)
     {
         // The outer value is restored on dispose, so nested scopes unwind correctly; disposing out
         // of order leaves the wrong value.
-        var previous = Current_.Value;
-        Current_.Value = applications;
+        var previous = Applications.Value;
+        Applications.Value = applications;
         return new Scope(previous);
     }
 
     private sealed class Scope(IReadOnlyList<Guid>? previous) : IDisposable
     {
-        public void Dispose() => Current_.Value = previous;
+        public void Dispose() => Applications.Value = previous;
     }
 }
